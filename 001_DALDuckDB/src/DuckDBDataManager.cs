@@ -275,12 +275,12 @@ namespace DAL_DuckDB
                 conn.Open();
 
                 // The $1 to $5 placeholders are numbered, so the five values added below must keep
-                // this order. The trailing SELECT makes the command's scalar result come from that
-                // second statement.
+                // this order. RETURNING makes the new KnowledgeRecordId the command's scalar result
+                // (DuckDB has no last_insert_rowid()).
                 using (var cmd = new DuckDBCommand(@"
                 INSERT INTO KnowledgeRecords (FileId, Title, Content, Tokens, EmbeddingVector)
-                VALUES ($1, $2, $3, $4, $5);
-                SELECT last_insert_rowid();", conn))
+                VALUES ($1, $2, $3, $4, $5)
+                RETURNING KnowledgeRecordId;", conn))
                 {
                     // Parameter binding
                     cmd.Parameters.Add(new DuckDBParameter { Value = fileId });

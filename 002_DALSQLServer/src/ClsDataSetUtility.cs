@@ -263,8 +263,9 @@ static public class ClsDataSetUtility
         {
             foreach (var property in properties)
             {
-                if (property.GetType() != typeof(List<string>))
+                if (property.PropertyType != typeof(List<string>) && dt.Columns.Contains(property.Name) && dt.Rows[0][property.Name] != DBNull.Value)
                 {
+                    property.SetValue(viewModel, dt.Rows[0][property.Name], null);
                 }
             }
 

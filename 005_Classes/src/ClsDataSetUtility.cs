@@ -251,9 +251,9 @@ public static class ClsDataSetUtility
         {
             foreach (PropertyInfo pro in properties)
             {
-                if (pro.GetType() != typeof(System.Collections.Generic.List<string>))
+                if (pro.PropertyType != typeof(System.Collections.Generic.List<string>) && dt.Columns.Contains(pro.Name) && dt.Rows[0][pro.Name] != DBNull.Value)
                 {
-
+                    pro.SetValue(viewModel, dt.Rows[0][pro.Name], null);
                 }
             }
         }

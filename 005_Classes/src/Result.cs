@@ -3,6 +3,8 @@
  */
 using System;
 
+namespace ResultNS; // the namespace DAL_DuckDB's "using ResultNS;" names
+
 public class Result
 {
     public Boolean Success { get; set; }

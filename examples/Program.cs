@@ -1,0 +1,4 @@
+// Runs one short example per library part.
+DuckDBExample.Run();
+SharedSettingsExample.Run();
+UtilitiesExample.Run();
