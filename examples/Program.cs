@@ -2,3 +2,6 @@
 DuckDBExample.Run();
 SharedSettingsExample.Run();
 UtilitiesExample.Run();
+ClsSQLServerExample.Run();
+InventoryExample.Run();
+SqlServerDataManagerExample.Run();

@@ -241,8 +241,8 @@ namespace DAL_SQLServer
                     try
                     {
                         // Switching to single-user with ROLLBACK IMMEDIATE rolls back other
-                        // sessions' open transactions and disconnects them, so the detach and drop
-                        // that follow are not blocked by existing connections; an error here is
+                        // sessions' open transactions and disconnects them, so the drop that
+                        // follows is not blocked by existing connections; an error here is
                         // recorded and the loop goes on.
                         sSQL = @"ALTER DATABASE " + QuoteName(dr[0].ToString()) + @" SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
                         SqlCommand myCommand = new SqlCommand(sSQL, myConn);
@@ -253,19 +253,8 @@ namespace DAL_SQLServer
                         sResultMessage = ex.Message;
                     }
 
-                    try
-                    {
-                        // The detach attempt is likewise allowed to fail; only its message is
-                        // kept, and the drop is still attempted for the same database.
-                        sSQL = "sys.sp_detach_db " + QuoteString(dr[0].ToString());
-                        SqlCommand myCommand = new SqlCommand(sSQL, myConn);
-                        myCommand.ExecuteNonQuery();
-                    }
-                    catch (Exception ex)
-                    {
-                        sResultMessage = ex.Message;
-                    }
-
+                    // No detach first: a detached database is gone from the server, so the DROP
+                    // would fail and end the loop.
                     // An error from DROP DATABASE is not caught inside the loop, so it reaches the
                     // outer catch and ends processing of all remaining databases in the list.
                     sSQL = @"DROP DATABASE " + QuoteName(dr[0].ToString());
@@ -318,19 +307,8 @@ namespace DAL_SQLServer
                     sResultMessage = ex.Message;
                 }
 
-                try
-                {
-                    // The name is quoted as a string literal with single quotes doubled; a failed
-                    // detach is recorded and the drop is still attempted.
-                    sSQL = "sys.sp_detach_db '" + dbName?.Replace("'", "''") + "'";
-                    SqlCommand myCommand = new SqlCommand(sSQL, myConn);
-                    myCommand.ExecuteNonQuery();
-                }
-                catch (Exception ex)
-                {
-                    sResultMessage = ex.Message;
-                }
-
+                // No detach first: a detached database is gone from the server, so the DROP
+                // would fail.
                 // A drop error is caught by the outer handler and replaces any earlier message; in
                 // every case the connection is closed in finally.
                 sSQL = @"DROP DATABASE [" + dbName?.Replace("]", "]]") + @"]";
@@ -623,8 +601,8 @@ namespace DAL_SQLServer
                     myCommand.CommandText = sSQL;
                     myCommand.ExecuteNonQuery();
                 }
-                sSQL = "SELECT last_insert_rowid()";
-                using (SqlCommand myCommand2 = new SqlCommand(sSQL, myConnection))
+                sSQL = "SELECT @@IDENTITY";
+                using (SqlCommand myCommand2 = new SqlCommand(sSQL, myConnection, myTrans))
                 {
                     myCommand2.CommandType = CommandType.Text;
                     iLastID = Convert.ToInt32(myCommand2.ExecuteScalar());
@@ -757,18 +735,19 @@ namespace DAL_SQLServer
                     adapter.SelectCommand.Parameters.Clear();
                     // Only columns whose "@" name occurs in sSQL_SELECT are bound for the lookup,
                     // so the select can test a key subset while dt carries every column the insert
-                    // needs.
+                    // needs; a DBNull cell turns " = @Name" into " IS NULL " for this row only.
+                    string sSQL_ROW = sSQL_SELECT;
                     foreach (DataColumn dc in dt.Columns)
                     {
                         if (sSQL_SELECT.Contains("@" + dc.ColumnName))
                         {
-                            if (dr[dc.ColumnName] == null)
-                                sSQL_SELECT = sSQL_SELECT.Replace(" = @" + dc.ColumnName, " IS NULL ");
+                            if (dr[dc.ColumnName] == DBNull.Value)
+                                sSQL_ROW = sSQL_ROW.Replace(" = @" + dc.ColumnName, " IS NULL ");
                             else
                                 adapter.SelectCommand.Parameters.AddWithValue("@" + dc.ColumnName, dr[dc.ColumnName]);
                         }
                     }
-                    myCommand.CommandText = sSQL_SELECT;
+                    myCommand.CommandText = sSQL_ROW;
                     ds = new DataSet();
                     // Fill runs the lookup on myCommand, which carries the transaction, so it sees
                     // rows inserted earlier in this same batch; a key that appears twice in dt is
@@ -1472,7 +1451,32 @@ namespace DAL_SQLServer
         /// <returns></returns>
         public int ExecuteNonQuery(string sSQL, ref int iLastId, ref string sResultMessage, params KeyValuePair<string, object>[] parameters)
         {
-            return -1;
+            // Binds each pair as "@" plus its key (null as DBNull), runs sSQL and reads
+            // @@IDENTITY on the same connection into iLastId, left as it is when no identity was
+            // produced; returns the rows affected, or 0 with the message on failure.
+            try
+            {
+                using (SqlConnection myConnection = new SqlConnection(this._sConnectionString))
+                using (SqlCommand myCommand = new SqlCommand(sSQL, myConnection))
+                {
+                    foreach (KeyValuePair<string, object> param in parameters)
+                        myCommand.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
+                    myConnection.Open();
+                    int iRowsAffected = myCommand.ExecuteNonQuery();
+                    myCommand.Parameters.Clear();
+                    myCommand.CommandText = "SELECT @@IDENTITY";
+                    object oIdentity = myCommand.ExecuteScalar();
+                    if (!(oIdentity is DBNull))
+                        iLastId = Convert.ToInt32(oIdentity);
+                    sResultMessage = "";
+                    return iRowsAffected;
+                }
+            }
+            catch (Exception ex)
+            {
+                sResultMessage = ex.Message;
+                return 0;
+            }
         }
 
         /// <summary>
@@ -1483,7 +1487,29 @@ namespace DAL_SQLServer
         /// <returns></returns>
         public int GetSequence(string sField, ref string sResultMessage)
         {
-            return -1;
+            // Increments tbSequence.<sField> and reads it back in one transaction, as
+            // InsertInto_tbPartAllocationByPart does inline; -1 with the message on failure.
+            SqlConnection myConnection = new SqlConnection(this._sConnectionString);
+            try
+            {
+                myConnection.Open();
+                SqlTransaction myTrans = myConnection.BeginTransaction(IsolationLevel.ReadCommitted);
+                SqlCommand myCommand = new SqlCommand("UPDATE tbSequence SET " + sField + " = " + sField + " + 1", myConnection, myTrans);
+                myCommand.ExecuteNonQuery();
+                myCommand.CommandText = "SELECT " + sField + " FROM tbSequence ";
+                int iSequence = Convert.ToInt32(myCommand.ExecuteScalar());
+                myTrans.Commit();
+                return iSequence;
+            }
+            catch (Exception ex)
+            {
+                sResultMessage = ex.Message;
+                return -1;
+            }
+            finally
+            {
+                myConnection.Close();
+            }
         }
 
         /// <summary>
@@ -1521,7 +1547,8 @@ namespace DAL_SQLServer
             ref string sResultMessage
         )
         {
-            return -1;
+            return InsertInto_tbPartAllocationByPart(iTransactionType, sPartNo, txtReasonAddReceipt, txtNoteAddReceipt, HiddenWarehouseNameAddReceipt, HiddenLocationIdAddReceipt,
+                txtReasonAddIssue, txtNoteAddIssue, HiddenWarehouseNameAddIssue, HiddenLocationIdAddIssue, txtQtyBeingMoved, Convert.ToInt32(sUserName), sUpdateDt, ref sResultMessage, out _);
         }
 
         /// <summary>
@@ -1538,7 +1565,18 @@ namespace DAL_SQLServer
         public int InsertNewWoHeader(string sSuggestedWorkOrderName, string sPartNo, string sOrdDueDt, string sOrdStatus,
             string sUserName, string sUpdateDt, ref string sResultMessage)
         {
-            return -1;
+            string sSQL = "INSERT INTO tbWoHeader ( WorkOrderName, PartNo, OrdDueDt, OrdStatus, UpdtUser, UpdateDt ) " +
+                "VALUES ( @WorkOrderName, @PartNo, @OrdDueDt, @OrdStatus, @UpdtUser, @UpdateDt )";
+            List<KeyValuePair<object, object>> listKeyValuePair = new List<KeyValuePair<object, object>>()
+            {
+                new KeyValuePair<object, object>("WorkOrderName", sSuggestedWorkOrderName),
+                new KeyValuePair<object, object>("PartNo", sPartNo),
+                new KeyValuePair<object, object>("OrdDueDt", sOrdDueDt),
+                new KeyValuePair<object, object>("OrdStatus", sOrdStatus),
+                new KeyValuePair<object, object>("UpdtUser", sUserName),
+                new KeyValuePair<object, object>("UpdateDt", sUpdateDt)
+            };
+            return ExecuteNonQuery(sSQL, out sResultMessage, listKeyValuePair, out _);
         }
 
         /// <summary>
@@ -1896,7 +1934,7 @@ namespace DAL_SQLServer
                                 // LocationId and WarehouseName, and its quantity is taken off that
                                 // row in memory only; an allocation whose location has no stock
                                 // row is ignored.
-                                dr6 = ds3.Tables[0].Select(" LocationId =" + dr4["LocationId"].ToString() + " AND WarehouseName =" + dr4["WarehouseName"].ToString());
+                                dr6 = ds3.Tables[0].Select(" LocationId ='" + dr4["LocationId"].ToString() + "' AND WarehouseName ='" + dr4["WarehouseName"].ToString() + "'");
                                 if (dr6.Length == 1)
                                 {
                                     // A location left below zero, for example one holding 5 with 7

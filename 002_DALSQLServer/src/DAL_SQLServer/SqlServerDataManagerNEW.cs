@@ -959,9 +959,18 @@ namespace DAL_SQLServer
         }
 
         #endregion
+        /// <summary>
+        /// Updates the row of the table named after T whose Id column equals the record's Id,
+        /// writing every other public property of T to the column of the same name. Failures are
+        /// not reported, as the method returns nothing.
+        /// </summary>
         public void UpdateRecord(T newRecord)
         {
-
+            var properties = typeof(T).GetProperties();
+            string sSQL = "UPDATE [" + typeof(T).Name + "] SET " +
+                string.Join(", ", properties.Where(p => p.Name != "Id").Select(p => "[" + p.Name + "] = @" + p.Name)) +
+                " WHERE [Id] = @Id";
+            ExecuteNonQuery(sSQL, out _, out _, properties.Select(p => new KeyValuePair<string, object>(p.Name, p.GetValue(newRecord))).ToArray());
         }
 
         /// <summary>
@@ -1014,23 +1023,39 @@ namespace DAL_SQLServer
             }
         }
 
+        /// <summary>
+        /// Reads every row of the table named after T into a list of T, columns matched to
+        /// properties by name as ClsDataSetUtility.ConvertDataTableToList does; null on failure.
+        /// </summary>
         public List<T> GetAllRecords()
         {
-            return null;
+            return ClsDataSetUtility.ConvertDataTableToList<T>(GetDataTable("SELECT * FROM [" + typeof(T).Name + "]", out _, out _));
         }
 
+        /// <summary>
+        /// Reads the row whose Id column equals id, or default when there is none or the read fails.
+        /// </summary>
         public T GetSingleRecord(int id)
         {
-            return default;
+            DataTable dt = GetDataTable("SELECT * FROM [" + typeof(T).Name + "] WHERE [Id] = @Id", out _, out _, new KeyValuePair<string, object>("Id", id));
+            List<T> records = ClsDataSetUtility.ConvertDataTableToList<T>(dt);
+            return records == null ? default : records.FirstOrDefault();
         }
 
-
+        /// <summary>
+        /// The same update as UpdateRecord.
+        /// </summary>
         public void ModifyRecord(T record)
         {
+            UpdateRecord(record);
         }
 
+        /// <summary>
+        /// Deletes the row whose Id column equals id.
+        /// </summary>
         public void DeleteRecord(int id)
         {
+            ExecuteNonQuery("DELETE FROM [" + typeof(T).Name + "] WHERE [Id] = @Id", out _, out _, new KeyValuePair<string, object>("Id", id));
         }
     }
 }

@@ -329,7 +329,7 @@ namespace DAL.Classes
         /// Drops every database except master, model, msdb, tempdb, the named report-server temp
         /// database and any distribution database. Returns how many databases the loop reached.
         /// Each database is forced to single-user with ROLLBACK IMMEDIATE, which ends other
-        /// sessions and rolls back their open work, then detached, then dropped.
+        /// sessions and rolls back their open work, then dropped.
         /// </summary>
         public int DeleteAllNonSysDatabases(string sqlConnection, ref string sResultMessage)
         {
@@ -361,9 +361,8 @@ namespace DAL.Classes
 
                     try
                     {
-                        // Failures of the single-user switch and of the detach are only recorded
-                        // in sResultMessage, each overwriting the last, and the loop goes on to
-                        // the next step.
+                        // A failure of the single-user switch is only recorded in sResultMessage,
+                        // and the loop goes on to the drop.
                         QueryString = "ALTER DATABASE " + QuoteName(dataRow[0].ToString()) + " SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
                         new SqlCommand(QueryString, MasterConnection).ExecuteNonQuery();
                     }
@@ -372,16 +371,8 @@ namespace DAL.Classes
                         sResultMessage = ex.Message;
                     }
 
-                    try
-                    {
-                        QueryString = "sys.sp_detach_db " + QuoteLiteral(dataRow[0].ToString());
-                        new SqlCommand(QueryString, MasterConnection).ExecuteNonQuery();
-                    }
-                    catch (Exception ex)
-                    {
-                        sResultMessage = ex.Message;
-                    }
-
+                    // No detach first: a detached database is gone from the server, so the DROP
+                    // would fail and end the loop.
                     // DROP has no inner catch, so its failure jumps to the outer catch, ends the
                     // loop and leaves the remaining databases in place.
                     QueryString = "DROP DATABASE " + QuoteName(dataRow[0].ToString());
@@ -404,8 +395,8 @@ namespace DAL.Classes
         }
 
         /// <summary>
-        /// Runs the same single-user, detach and drop sequence as DeleteAllNonSysDatabases for one
-        /// database. Failures of the first two steps are recorded and passed over, and a DROP
+        /// Runs the same single-user and drop sequence as DeleteAllNonSysDatabases for one
+        /// database. A failure of the first step is recorded and passed over, and a DROP
         /// failure lands in the outer catch.
         /// </summary>
         public void DeleteDatabase(string sqlConnection, string dbName, ref string sResultMessage)
@@ -431,16 +422,8 @@ namespace DAL.Classes
                     sResultMessage = ex.Message;
                 }
 
-                try
-                {
-                    QueryString = "sys.sp_detach_db " + QuoteLiteral(dbName);
-                    new SqlCommand(QueryString, MasterConnection).ExecuteNonQuery();
-                }
-                catch (Exception ex)
-                {
-                    sResultMessage = ex.Message;
-                }
-
+                // No detach first: a detached database is gone from the server, so the DROP
+                // would fail.
                 QueryString = "DROP DATABASE " + QuoteName(dbName);
                 new SqlCommand(QueryString, MasterConnection).ExecuteNonQuery();
             }
@@ -984,6 +967,7 @@ namespace DAL.Classes
                 {
                     adapter = new SqlDataAdapter(command);
                     adapter.SelectCommand.Parameters.Clear();
+                    string sSQL_ROW = sSQL_SELECT;
 
                     foreach ( DataColumn col in dt.Columns )
                     {
@@ -992,12 +976,12 @@ namespace DAL.Classes
                         // its key.
                         if ( sSQL_SELECT.Contains("@" + col.ColumnName) )
                         {
-                            if ( dr[col.ColumnName] == null )
+                            if ( dr[col.ColumnName] == DBNull.Value )
                             {
                                 // For a null cell the text ' = @Name' is rewritten to ' IS NULL ',
-                                // because an equality test against NULL matches no row; the
-                                // rewrite depends on that exact spacing in sSQL_SELECT.
-                                sSQL_SELECT = sSQL_SELECT.Replace(" = @" + col.ColumnName, " IS NULL ");
+                                // for this row only, because an equality test against NULL matches
+                                // no row; the rewrite depends on that exact spacing in sSQL_SELECT.
+                                sSQL_ROW = sSQL_ROW.Replace(" = @" + col.ColumnName, " IS NULL ");
                             }
                             else
                             {
@@ -1006,7 +990,7 @@ namespace DAL.Classes
                         }
                     }
 
-                    command.CommandText = sSQL_SELECT;
+                    command.CommandText = sSQL_ROW;
                     // A fresh DataSet per row keeps an earlier row's lookup result from counting
                     // as a match for this one.
                     ds = new System.Data.DataSet();
@@ -1076,7 +1060,7 @@ namespace DAL.Classes
 
         /// <summary>
         /// Upserts row by row inside one transaction. Each row binds all its columns and fills ds
-        /// with sSQL_SELECT; sSQL_INSERT then runs while ds.Tables[0] holds no rows, and
+        /// with sSQL_SELECT; sSQL_INSERT then runs when ds.Tables[0] holds no rows, and
         /// sSQL_UPDATE otherwise. Returns the sum of rows affected; any failure rolls everything
         /// back and returns 0.
         /// </summary>
@@ -1118,8 +1102,8 @@ namespace DAL.Classes
                     }
 
                     command.CommandText = sSQL_SELECT;
-                    // ds is created once before the loop and each Fill adds to its first table, so
-                    // the choice below looks at every row gathered so far in this call.
+                    // A fresh DataSet per row, so the choice below looks at this row's lookup only.
+                    ds = new System.Data.DataSet();
                     adapter.Fill(ds);
 
                     // The parameters are rebuilt for the write with UpdateDt set to the current
@@ -1837,14 +1821,67 @@ namespace DAL.Classes
             return iLineCounter;
         }
 
+        /// <summary>
+        /// Binds each pair as "@" plus its key (null as DBNull), runs sSQL and reads @@IDENTITY on
+        /// the same connection into iLastId, left as it is when no identity was produced. Returns
+        /// the rows affected, or 0 with the message on failure.
+        /// </summary>
         public int ExecuteNonQuery(string sSQL, ref int iLastId, ref string sResultMessage, params KeyValuePair<string, object>[] parameters)
         {
-            return -1;
+            try
+            {
+                using ( SqlConnection database = new SqlConnection(_sConnectionString) )
+                using ( SqlCommand command = new SqlCommand(sSQL, database) )
+                {
+                    foreach ( var keyValuePair in parameters )
+                        command.Parameters.AddWithValue("@" + keyValuePair.Key, keyValuePair.Value ?? DBNull.Value);
+
+                    database.Open();
+                    int iLineCounter = command.ExecuteNonQuery();
+                    command.Parameters.Clear();
+                    command.CommandText = "SELECT @@IDENTITY";
+                    object identity = command.ExecuteScalar();
+
+                    if ( !(identity is DBNull) )
+                        iLastId = Convert.ToInt32(identity);
+
+                    sResultMessage = "";
+                    return iLineCounter;
+                }
+            }
+            catch ( Exception ex )
+            {
+                sResultMessage = ex.Message;
+                return 0;
+            }
         }
 
         public int GetSequence(string sField, ref string sResultMessage)
         {
-            return -1;
+            // Increments tbSequence.<sField> and reads it back in one transaction, as
+            // InsertInto_tbPartAllocationByPart does inline; -1 with the message on failure.
+            SqlConnection database = new SqlConnection(_sConnectionString);
+
+            try
+            {
+                database.Open();
+                SqlTransaction trans = database.BeginTransaction(System.Data.IsolationLevel.ReadCommitted);
+                SqlCommand command = new SqlCommand("UPDATE tbSequence  SET " + sField + " = " + sField + " + 1", database, trans);
+                command.ExecuteNonQuery();
+                command.CommandText = "SELECT " + sField + " FROM tbSequence ";
+                int iSequence = Convert.ToInt32(command.ExecuteScalar());
+                trans.Commit();
+                return iSequence;
+            }
+            catch ( Exception ex )
+            {
+                sResultMessage = ex.Message;
+                return -1;
+            }
+            finally
+            {
+                database.Close();
+            }
         }
 
         public int AddPartTransaction(int iTransactionType, string sPartNo, string txtReasonAddReceipt, string txtNoteAddReceipt, string
@@ -1852,12 +1889,25 @@ namespace DAL.Classes
             HiddenWarehouseNameAddIssue, string HiddenLocationIdAddIssue, string txtQtyBeingMoved, string sUserName, string sUpdateDt,
             ref string sResultMessage)
         {
-            return -1;
+            return InsertInto_tbPartAllocationByPart(iTransactionType, sPartNo, txtReasonAddReceipt, txtNoteAddReceipt, HiddenWarehouseNameAddReceipt, HiddenLocationIdAddReceipt,
+                txtReasonAddIssue, txtNoteAddIssue, HiddenWarehouseNameAddIssue, HiddenLocationIdAddIssue, txtQtyBeingMoved, Convert.ToInt32(sUserName), sUpdateDt, ref sResultMessage, out _);
         }
 
         public int InsertNewWoHeader(string sSuggestedWorkOrderName, string sPartNo, string sOrdDueDt, string sOrdStatus, string sUserName, string sUpdateDt, ref string sResultMessage)
         {
-            return -1;
+            string sSQL = "INSERT INTO tbWoHeader ( WorkOrderName, PartNo, OrdDueDt, OrdStatus, UpdtUser, UpdateDt ) " +
+                "VALUES ( @WorkOrderName, @PartNo, @OrdDueDt, @OrdStatus, @UpdtUser, @UpdateDt )";
+            List<KeyValuePair<object, object>> listKeyValuePair = new List<KeyValuePair<object, object>>()
+            {
+                new KeyValuePair<object, object>("WorkOrderName", sSuggestedWorkOrderName),
+                new KeyValuePair<object, object>("PartNo", sPartNo),
+                new KeyValuePair<object, object>("OrdDueDt", sOrdDueDt),
+                new KeyValuePair<object, object>("OrdStatus", sOrdStatus),
+                new KeyValuePair<object, object>("UpdtUser", sUserName),
+                new KeyValuePair<object, object>("UpdateDt", sUpdateDt)
+            };
+
+            return ExecuteNonQuery(sSQL, out sResultMessage, listKeyValuePair, out _);
         }
 
         /// <summary>
@@ -2295,7 +2345,7 @@ namespace DAL.Classes
                                 // Finds the in-memory location row with the allocation's location
                                 // and warehouse; an allocation whose location has no match is
                                 // passed over.
-                                Rows = ds2.Tables[0].Select(" LocationId =" + dr3["LocationId"].ToString() + " AND WarehouseName =" + dr3["WarehouseName"].ToString());
+                                Rows = ds2.Tables[0].Select(" LocationId ='" + dr3["LocationId"].ToString() + "' AND WarehouseName ='" + dr3["WarehouseName"].ToString() + "'");
 
                                 if ( Rows.Length == 1 )
                                 {
