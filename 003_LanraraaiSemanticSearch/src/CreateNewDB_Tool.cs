@@ -60,14 +60,14 @@ namespace Lanrara.ai.SemanticSearch
                     string sqlScript = System.IO.File.ReadAllText(Path.Combine(basePath, "SQL", sfe));
 
 
-                    ExecuteNonQuery(sqlScript, ref sError, ref ex);
+                    ExecuteNonQuery(sqlScript, out sError, out ex);
 
                     // Procedures are created only after the table script has run.
                     sfe = "CreateProcs.sql";
                     sqlScript = System.IO.File.ReadAllText(Path.Combine(basePath, "SQL", sfe));
                     // A negative result from the procedure script becomes an exception, which the
                     // catch below handles.
-                    if (ExecuteNonQuery(sqlScript, ref sError, ref ex) < 0)
+                    if (ExecuteNonQuery(sqlScript, out sError, out ex) < 0)
                     {
                         throw new System.Exception("Failed to create procedures!");
                     }

@@ -220,7 +220,8 @@ namespace Lanrara.ai.SemanticSearch
 
             dataGridView1.MouseDoubleClick += dataGridView1_MouseDoubleClick;
             // Right-click handling selects the row under the pointer before the context menu
-            // opens.
+            // opens; whole rows are selected, since Mono then selects the clicked cell alone.
+            dataGridView1.SelectionMode = DataGridViewSelectionMode.FullRowSelect;
             dataGridView1.MouseDown += dataGridView1_MouseDown;
 
             // Must run before DocIndexer_Load assigns dataGridView1ContextMenuStrip to the grid.
@@ -426,16 +427,16 @@ namespace Lanrara.ai.SemanticSearch
                     // Index single file asynchronously                    
                     await InsertFileIntoDatabaseAsync(baseFolderPath, updateRegardlessOfLastWriteTime);
                 }
-                else
-                {
-                    // Reached for an empty box or a path that no longer exists.
-                    UpdateStatusOnForm("Error! The specified base directory does not exist.", this);
-                }
 
                 GetAllIndexedFilesOnUIThread();
                 await CountExistingData();
                 EnableInterfaceOnUIThread();
                 ResetInterfaceOnUIThread();
+
+                // Reached for an empty box or a path that no longer exists; set after the reset so
+                // the error stays on screen.
+                if (!Directory.Exists(baseFolderPath) && !File.Exists(baseFolderPath))
+                    UpdateStatusOnForm("Error! The specified base directory does not exist.", this);
             }
             else
             {
@@ -1345,8 +1346,8 @@ namespace Lanrara.ai.SemanticSearch
 
         /// <summary>
         /// Sets grid properties directly without Invoke, so it must start on the UI thread, where
-        /// the awaited query resumes. The steps are: load the view, add a local-time column, hide
-        /// the technical columns, and bind through a BindingSource. The filter box then filters by
+        /// the awaited query resumes. The steps are: load the view, add a local-time column, bind
+        /// through a BindingSource, and hide the technical columns. The filter box then filters by
         /// path or name. Any error after the query, such as a missing column name, is caught and
         /// logged.
         /// </summary>
@@ -1379,12 +1380,15 @@ namespace Lanrara.ai.SemanticSearch
                         }
                     }
 
-                    // Set the DataTable as the DataSource for the DataGridView
-                    dataGridView1.DataSource = dataTable;
+                    // Bound through a BindingSource before the columns are set up, as rebinding
+                    // regenerates the columns under Mono.
+                    BindingSource bindingSource = new BindingSource();
+                    bindingSource.DataSource = dataTable;
+                    this.dataGridView1.DataSource = bindingSource;
                     (dataGridView1.Columns["FilePath"]).Visible = true;
                     (dataGridView1.Columns["FileName"]).Visible = true;
                     (dataGridView1.Columns["FileId"]).Visible = false;
-                    (dataGridView1.Columns["LastWriteTimeUTC"]).Visible = false;
+                    (dataGridView1.Columns["LastWriteTimeUtc"]).Visible = false;
                     (dataGridView1.Columns["IndexedTimeUtc"]).Visible = false;
                     (dataGridView1.Columns["Author"]).Visible = false;
                     (dataGridView1.Columns["Title"]).Visible = false;
@@ -1406,11 +1410,6 @@ namespace Lanrara.ai.SemanticSearch
                         column.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
                     }
                     dataGridView1.Columns["LastWriteTimeLocal"].AutoSizeMode = DataGridViewAutoSizeColumnMode.DisplayedCells;
-
-                    // Set the DataGridView's DataSource to the BindingSource
-                    BindingSource bindingSource = new BindingSource();
-                    bindingSource.DataSource = dataTable;
-                    this.dataGridView1.DataSource = bindingSource;
 
                     // Connect the filter TextBox to the BindingSource
                     this.filterFilesTextBox.TextChanged += (sender, e) =>
@@ -1483,7 +1482,7 @@ namespace Lanrara.ai.SemanticSearch
 
                 try
                 {
-                    if (cellName == "filepath")
+                    if (cellName.ToLower() == "filepath")
                     {
                         Process.Start("explorer.exe", directoryName);
                     }
@@ -1542,7 +1541,7 @@ namespace Lanrara.ai.SemanticSearch
         /// unchanged file that already has records is not skipped; its records are deleted and
         /// rebuilt.
         /// </summary>
-        private void UpdateFileMetadataAndEmbeddings(object sender, EventArgs e)
+        private async void UpdateFileMetadataAndEmbeddings(object sender, EventArgs e)
         {
             if (dataGridView1.SelectedRows.Count > 0)
             {
@@ -1552,15 +1551,40 @@ namespace Lanrara.ai.SemanticSearch
                 string filePathAndName = Path.Combine(selectedRow.Cells["FilePath"].Value.ToString(), selectedRow.Cells["FileName"].Value.ToString());
 
                 var updateRegardlessOfLastWriteTime = true;
-                InsertFileIntoDatabaseAsync(filePathAndName, updateRegardlessOfLastWriteTime);
+                await InsertFileIntoDatabaseAsync(filePathAndName, updateRegardlessOfLastWriteTime);
 
                 CountExistingData();
                 EnableInterfaceOnUIThread();
                 ResetInterfaceOnUIThread();
             }
         }
-        private void RemoveFileMetadataAndEmbeddings(object sender, EventArgs e)
+        /// <summary>
+        /// Removes the first selected file's knowledge records and then its fileinformation row,
+        /// and reloads the counts and the grid.
+        /// </summary>
+        private async void RemoveFileMetadataAndEmbeddings(object sender, EventArgs e)
         {
+            if (dataGridView1.SelectedRows.Count > 0)
+            {
+                DisableInterface();
+
+                object fileId = dataGridView1.SelectedRows[0].Cells["FileId"].Value;
+
+                var result = await this._duckDBDataManager.ExecuteScalar_SP_Async(fn_KnowledgeRecordsDelete, new KeyValuePair<string, object>("FileId", fileId));
+                if (result.Exception == null)
+                {
+                    result = await this._duckDBDataManager.ExecuteScalar_SP_Async("DELETE FROM FileInformation WHERE FileId = $fileId;", new KeyValuePair<string, object>("FileId", fileId));
+                }
+                if (result.Exception != null)
+                {
+                    Serilog.Log.Error(result.Exception, "-");
+                }
+
+                await CountExistingData();
+                await GetAllIndexedFilesOnUIThread();
+                EnableInterfaceOnUIThread();
+                ResetInterfaceOnUIThread();
+            }
         }
 
         /// <summary>
