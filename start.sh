@@ -36,5 +36,6 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 export PATH="$explorer_dir:$PATH"
+export FONTCONFIG_FILE="$root/003_LanraraaiSemanticSearch/fonts.conf"
 cd "$(dirname "$app")"
 mono "$app"
