@@ -234,6 +234,8 @@ namespace Lanrara.ai.SemanticSearch
             notifyIcon.Icon = Resources.Spirograph16x16;
             notifyIcon.Text = "Lanrara.ai.DocIndexer";
             notifyIcon.Visible = true;
+            // Removed from the tray while the program ends, before the display connection closes.
+            Application.ApplicationExit += (s, e) => notifyIcon.Dispose();
 
             contextMenuStrip = new ContextMenuStrip();
             // Open restores or recreates the form; Exit ends the application.

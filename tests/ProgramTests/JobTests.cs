@@ -195,6 +195,8 @@ namespace ProgramTests
             var main = StartProgram();
             var indexer = OpenIndexer(main);
             var tray = F<NotifyIcon>(indexer, "notifyIcon");
+            bool trayRemoved = false;
+            tray.Disposed += (s, e) => trayRemoved = true;
 
             Ui.Run(() => indexer.Close());
             Assert.False(Ui.Run(() => indexer.Visible));
@@ -207,6 +209,7 @@ namespace ProgramTests
             Ui.Run(() => tray.ContextMenuStrip.Items[1].PerformClick());
             Ui.WaitUntil(() => Ui.Exits > exits, "the message loop ends");
             Assert.False(Ui.Run(() => main.Visible || indexer.Visible || Application.OpenForms.Count > 0));
+            Assert.True(trayRemoved, "the tray icon is removed while the program ends");
         }
 
         [Fact]
