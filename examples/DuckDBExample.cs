@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using DAL_DuckDB;
@@ -54,7 +55,8 @@ public static class DuckDBExample
                 Console.WriteLine($"record {row["KnowledgeRecordId"]} {row["Title"]}: similarity {Convert.ToDouble(row["Similarity"]):0.000}");
             }
 
-            manager.ExecuteNonQuery($"UPDATE FileInformation SET IndexingStatus = 'OK' WHERE FileId = {fileId}");
+            manager.ExecuteNonQueryAsync("UPDATE FileInformation SET IndexingStatus = 'OK' WHERE FileId = $fileId",
+                new KeyValuePair<string, object>("fileId", fileId)).GetAwaiter().GetResult();
             Console.WriteLine($"UpsertFileInformation again, unchanged and indexed -> {manager.UpsertFileInformation("/docs", "guide.txt", written)}");
         }
         finally

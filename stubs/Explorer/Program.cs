@@ -1,9 +1,7 @@
 // Stand-in for the Windows shell's explorer.exe: the window program that the launcher script
 // explorer.exe runs with Mono when the program calls Process.Start("explorer.exe", args) with this
 // project's output folder on PATH. It takes the two forms the program sends — a folder path, or
-// /select,"<file>" — and opens a window listing the folder's entries, with the file selected. When
-// the environment variable EXPLORER_STANDIN_LOG names a file, the folder or file it was asked to
-// show is appended to it, one line per call.
+// /select,"<file>" — and opens a window listing the folder's entries, with the file selected.
 using System;
 using System.IO;
 using System.Linq;
@@ -25,15 +23,6 @@ namespace ExplorerStandIn
                 argument = Path.GetDirectoryName(selected) ?? selected;
             }
             string folder = argument.Trim('"');
-            if (selected == null && File.Exists(folder))
-            {
-                selected = folder;
-                folder = Path.GetDirectoryName(folder);
-            }
-
-            string log = Environment.GetEnvironmentVariable("EXPLORER_STANDIN_LOG");
-            if (!string.IsNullOrEmpty(log))
-                File.AppendAllText(log, (selected ?? folder) + Environment.NewLine);
 
             var list = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false };
             if (Directory.Exists(folder))

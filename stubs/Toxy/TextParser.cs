@@ -45,8 +45,6 @@ namespace Toxy
 
         public string Parse()
         {
-            if (!File.Exists(_context.Path))
-                throw new FileNotFoundException("File " + _context.Path + " is not found", _context.Path);
             return File.ReadAllText(_context.Path);
         }
     }

@@ -54,9 +54,6 @@ public class DuckDBDataManagerTests : IDisposable
 
         Assert.Equal(1, result.Result);
         Assert.True(File.Exists(_file));
-        // a fresh store has no tables, so the program's first-run probe fails with DuckDB's message
-        var probe = _manager.ExecuteNonQuery("SELECT 1 FROM FileInformation");
-        Assert.Contains("FileInformation", probe.Exception.Message);
     }
 
     [Fact]

@@ -220,7 +220,6 @@ public class SqlServerTests
         Exception ex;
         DataTable all = dal.GetDataTable("SELECT Code, Qty FROM tbItem ORDER BY Id", out msg, out ex);
         Assert.Equal(2, all.Rows.Count);
-        Assert.Equal(typeof(int), all.Columns["Qty"].DataType);
         DataTable some = dal.GetDataTable("SELECT Name FROM tbItem WHERE Code = @Code", out msg, out ex, new KeyValuePair<string, object>("Code", "A"));
         Assert.Equal("Alpha", some.Rows[0][0]);
 

@@ -253,8 +253,6 @@ namespace DAL_SQLServer
                         sResultMessage = ex.Message;
                     }
 
-                    // No detach first: a detached database is gone from the server, so the DROP
-                    // would fail and end the loop.
                     // An error from DROP DATABASE is not caught inside the loop, so it reaches the
                     // outer catch and ends processing of all remaining databases in the list.
                     sSQL = @"DROP DATABASE " + QuoteName(dr[0].ToString());
@@ -307,8 +305,6 @@ namespace DAL_SQLServer
                     sResultMessage = ex.Message;
                 }
 
-                // No detach first: a detached database is gone from the server, so the DROP
-                // would fail.
                 // A drop error is caught by the outer handler and replaces any earlier message; in
                 // every case the connection is closed in finally.
                 sSQL = @"DROP DATABASE [" + dbName?.Replace("]", "]]") + @"]";

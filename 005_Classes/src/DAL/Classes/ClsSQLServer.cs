@@ -371,8 +371,6 @@ namespace DAL.Classes
                         sResultMessage = ex.Message;
                     }
 
-                    // No detach first: a detached database is gone from the server, so the DROP
-                    // would fail and end the loop.
                     // DROP has no inner catch, so its failure jumps to the outer catch, ends the
                     // loop and leaves the remaining databases in place.
                     QueryString = "DROP DATABASE " + QuoteName(dataRow[0].ToString());
@@ -422,8 +420,6 @@ namespace DAL.Classes
                     sResultMessage = ex.Message;
                 }
 
-                // No detach first: a detached database is gone from the server, so the DROP
-                // would fail.
                 QueryString = "DROP DATABASE " + QuoteName(dbName);
                 new SqlCommand(QueryString, MasterConnection).ExecuteNonQuery();
             }
