@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
-using System.Globalization;
 
 namespace DuckDB.NET.Data
 {
@@ -19,8 +18,6 @@ namespace DuckDB.NET.Data
         private string _commandText = "";
 
         public DuckDBCommand() { }
-
-        public DuckDBCommand(string commandText) { _commandText = commandText; }
 
         public DuckDBCommand(string commandText, DuckDBConnection connection)
         {
@@ -169,7 +166,7 @@ namespace DuckDB.NET.Data
                     string name = NativeMethods.TakeUtf8(NativeMethods.duckdb_parameter_name(statement, index)) ?? "";
                     foreach (var p in items)
                     {
-                        if (string.Equals(p.ParameterName.TrimStart('@', '$', ':'), name, StringComparison.OrdinalIgnoreCase)) parameter = p;
+                        if (string.Equals(p.ParameterName.TrimStart('@', '$'), name, StringComparison.OrdinalIgnoreCase)) parameter = p;
                     }
                     if (parameter == null) throw new DuckDBException($"No value was given for the parameter {name}.");
                 }
@@ -199,14 +196,10 @@ namespace DuckDB.NET.Data
                 case null:
                 case DBNull _:
                     return NativeMethods.duckdb_bind_null(statement, index);
-                case bool b:
-                    return NativeMethods.duckdb_bind_boolean(statement, index, b);
                 case int i:
                     return NativeMethods.duckdb_bind_int32(statement, index, i);
                 case long l:
                     return NativeMethods.duckdb_bind_int64(statement, index, l);
-                case float f:
-                    return NativeMethods.duckdb_bind_float(statement, index, f);
                 case double d:
                     return NativeMethods.duckdb_bind_double(statement, index, d);
                 case DateTime t:
@@ -218,8 +211,7 @@ namespace DuckDB.NET.Data
                 case float[] vector:
                     return BindFloatList(statement, index, vector);
                 default:
-                    // Other values (short, decimal, ...) go as text, which DuckDB casts to the placeholder's type.
-                    return BindValue(statement, index, Convert.ToString(value, CultureInfo.InvariantCulture));
+                    throw new NotSupportedException($"Values of type {value.GetType()} cannot be bound.");
             }
         }
 
@@ -264,7 +256,6 @@ namespace DuckDB.NET.Data
                     RowsChanged = (long)NativeMethods.duckdb_rows_changed(ref result),
                     Names = new string[columns],
                     Types = new Type[columns],
-                    TypeNames = new string[columns],
                 };
                 var duckTypes = new int[columns];
                 for (int c = 0; c < columns; c++)
@@ -272,7 +263,6 @@ namespace DuckDB.NET.Data
                     query.Names[c] = NativeMethods.FromUtf8(NativeMethods.duckdb_column_name(ref result, (ulong)c)) ?? "";
                     duckTypes[c] = NativeMethods.duckdb_column_type(ref result, (ulong)c);
                     query.Types[c] = ClrType(duckTypes[c]);
-                    query.TypeNames[c] = TypeName(duckTypes[c]);
                 }
 
                 for (ulong r = 0; r < rows; r++)
@@ -294,25 +284,12 @@ namespace DuckDB.NET.Data
             if (NativeMethods.duckdb_value_is_null(ref result, column, row)) return DBNull.Value;
             switch (type)
             {
-                case NativeMethods.TypeBoolean: return NativeMethods.duckdb_value_boolean(ref result, column, row);
-                case NativeMethods.TypeTinyInt: return NativeMethods.duckdb_value_int8(ref result, column, row);
-                case NativeMethods.TypeSmallInt: return NativeMethods.duckdb_value_int16(ref result, column, row);
                 case NativeMethods.TypeInteger: return NativeMethods.duckdb_value_int32(ref result, column, row);
                 case NativeMethods.TypeBigInt: return NativeMethods.duckdb_value_int64(ref result, column, row);
-                case NativeMethods.TypeUTinyInt: return NativeMethods.duckdb_value_uint8(ref result, column, row);
-                case NativeMethods.TypeUSmallInt: return NativeMethods.duckdb_value_uint16(ref result, column, row);
-                case NativeMethods.TypeUInteger: return NativeMethods.duckdb_value_uint32(ref result, column, row);
-                case NativeMethods.TypeUBigInt: return NativeMethods.duckdb_value_uint64(ref result, column, row);
                 case NativeMethods.TypeFloat: return NativeMethods.duckdb_value_float(ref result, column, row);
                 case NativeMethods.TypeDouble: return NativeMethods.duckdb_value_double(ref result, column, row);
                 case NativeMethods.TypeTimestamp:
-                case NativeMethods.TypeTimestampS:
-                case NativeMethods.TypeTimestampMs:
-                case NativeMethods.TypeTimestampNs:
-                case NativeMethods.TypeTimestampTz:
                     return new DateTime(UnixEpochTicks + NativeMethods.duckdb_value_timestamp(ref result, column, row) * 10);
-                case NativeMethods.TypeDate:
-                    return new DateTime(UnixEpochTicks).AddDays(NativeMethods.duckdb_value_date(ref result, column, row));
                 default:
                     // VARCHAR and every other type (lists, decimals, ...) are read as DuckDB's text form.
                     return NativeMethods.TakeUtf8(NativeMethods.duckdb_value_varchar(ref result, column, row)) ?? "";
@@ -323,40 +300,12 @@ namespace DuckDB.NET.Data
         {
             switch (type)
             {
-                case NativeMethods.TypeBoolean: return typeof(bool);
-                case NativeMethods.TypeTinyInt: return typeof(sbyte);
-                case NativeMethods.TypeSmallInt: return typeof(short);
                 case NativeMethods.TypeInteger: return typeof(int);
                 case NativeMethods.TypeBigInt: return typeof(long);
-                case NativeMethods.TypeUTinyInt: return typeof(byte);
-                case NativeMethods.TypeUSmallInt: return typeof(ushort);
-                case NativeMethods.TypeUInteger: return typeof(uint);
-                case NativeMethods.TypeUBigInt: return typeof(ulong);
                 case NativeMethods.TypeFloat: return typeof(float);
                 case NativeMethods.TypeDouble: return typeof(double);
-                case NativeMethods.TypeTimestamp:
-                case NativeMethods.TypeTimestampS:
-                case NativeMethods.TypeTimestampMs:
-                case NativeMethods.TypeTimestampNs:
-                case NativeMethods.TypeTimestampTz:
-                case NativeMethods.TypeDate: return typeof(DateTime);
+                case NativeMethods.TypeTimestamp: return typeof(DateTime);
                 default: return typeof(string);
-            }
-        }
-
-        private static string TypeName(int type)
-        {
-            switch (type)
-            {
-                case NativeMethods.TypeBoolean: return "BOOLEAN";
-                case NativeMethods.TypeInteger: return "INTEGER";
-                case NativeMethods.TypeBigInt: return "BIGINT";
-                case NativeMethods.TypeFloat: return "FLOAT";
-                case NativeMethods.TypeDouble: return "DOUBLE";
-                case NativeMethods.TypeTimestamp: return "TIMESTAMP";
-                case NativeMethods.TypeDate: return "DATE";
-                case NativeMethods.TypeVarchar: return "VARCHAR";
-                default: return ClrType(type).Name;
             }
         }
     }
@@ -367,7 +316,6 @@ namespace DuckDB.NET.Data
         public long RowsChanged;
         public string[] Names = new string[0];
         public Type[] Types = new Type[0];
-        public string[] TypeNames = new string[0];
         public List<object[]> Rows = new List<object[]>();
     }
 }

@@ -18,10 +18,7 @@ namespace DuckDB.NET.Data
         private string _connectionString = "";
         private string _databaseKey = "";
         private IntPtr _connection;
-        private IntPtr _inMemoryDatabase;
         private ConnectionState _state = ConnectionState.Closed;
-
-        public DuckDBConnection() { }
 
         public DuckDBConnection(string connectionString)
         {
@@ -36,7 +33,7 @@ namespace DuckDB.NET.Data
 
         public override string Database => "";
 
-        /// <summary>The value of Data Source (or DataSource); empty or ":memory:" means an in-memory database.</summary>
+        /// <summary>The value of Data Source (or DataSource).</summary>
         public override string DataSource
         {
             get
@@ -61,20 +58,19 @@ namespace DuckDB.NET.Data
             if (_state == ConnectionState.Open) throw new InvalidOperationException("The connection is already open.");
 
             string path = DataSource;
-            bool inMemory = path.Length == 0 || path == ":memory:";
-            // In-memory databases are never shared; files are shared by their full path.
-            string key = inMemory ? "" : Path.GetFullPath(path);
+            // Files are shared by their full path.
+            string key = Path.GetFullPath(path);
 
             lock (OpenDatabases)
             {
                 IntPtr database;
-                if (!inMemory && OpenDatabases.TryGetValue(key, out var entry))
+                if (OpenDatabases.TryGetValue(key, out var entry))
                 {
                     database = entry.Handle;
                 }
                 else
                 {
-                    if (NativeMethods.duckdb_open_ext(NativeMethods.ToUtf8(inMemory ? ":memory:" : path), out database, IntPtr.Zero, out IntPtr error) != 0)
+                    if (NativeMethods.duckdb_open_ext(NativeMethods.ToUtf8(path), out database, IntPtr.Zero, out IntPtr error) != 0)
                     {
                         string message = NativeMethods.TakeUtf8(error) ?? "Could not open the database " + path;
                         throw new DuckDBException(message);
@@ -88,16 +84,8 @@ namespace DuckDB.NET.Data
                     throw new DuckDBException("Could not connect to the database " + path);
                 }
 
-                if (inMemory)
-                {
-                    _databaseKey = "";
-                    _inMemoryDatabase = database;
-                }
-                else
-                {
-                    _databaseKey = key;
-                    OpenDatabases[key] = (database, entry.Users + 1);
-                }
+                _databaseKey = key;
+                OpenDatabases[key] = (database, entry.Users + 1);
             }
             _state = ConnectionState.Open;
         }
@@ -109,11 +97,7 @@ namespace DuckDB.NET.Data
             lock (OpenDatabases)
             {
                 NativeMethods.duckdb_disconnect(ref _connection);
-                if (_inMemoryDatabase != IntPtr.Zero)
-                {
-                    NativeMethods.duckdb_close(ref _inMemoryDatabase);
-                }
-                else if (OpenDatabases.TryGetValue(_databaseKey, out var entry))
+                if (OpenDatabases.TryGetValue(_databaseKey, out var entry))
                 {
                     if (entry.Users <= 1)
                     {

@@ -63,7 +63,7 @@ namespace DuckDB.NET.Data
         public override bool IsDBNull(int ordinal) => GetValue(ordinal) is DBNull;
         public override string GetName(int ordinal) => _result.Names[ordinal];
         public override Type GetFieldType(int ordinal) => _result.Types[ordinal];
-        public override string GetDataTypeName(int ordinal) => _result.TypeNames[ordinal];
+        public override string GetDataTypeName(int ordinal) => GetFieldType(ordinal).Name;
 
         public override int GetOrdinal(string name)
         {

@@ -24,10 +24,7 @@ namespace DuckDB.NET.Data
         private const string Lib = "duckdb";
 
         // duckdb_type values used by the reader and the list binding.
-        internal const int TypeBoolean = 1, TypeTinyInt = 2, TypeSmallInt = 3, TypeInteger = 4, TypeBigInt = 5,
-            TypeUTinyInt = 6, TypeUSmallInt = 7, TypeUInteger = 8, TypeUBigInt = 9, TypeFloat = 10, TypeDouble = 11,
-            TypeTimestamp = 12, TypeDate = 13, TypeVarchar = 17, TypeTimestampS = 20, TypeTimestampMs = 21,
-            TypeTimestampNs = 22, TypeTimestampTz = 31;
+        internal const int TypeInteger = 4, TypeBigInt = 5, TypeFloat = 10, TypeDouble = 11, TypeTimestamp = 12;
 
         [DllImport(Lib)] internal static extern int duckdb_open_ext(byte[] path, out IntPtr database, IntPtr config, out IntPtr error);
         [DllImport(Lib)] internal static extern void duckdb_close(ref IntPtr database);
@@ -45,10 +42,8 @@ namespace DuckDB.NET.Data
         [DllImport(Lib)] internal static extern ulong duckdb_nparams(IntPtr statement);
         [DllImport(Lib)] internal static extern IntPtr duckdb_parameter_name(IntPtr statement, ulong index);
 
-        [DllImport(Lib)] internal static extern int duckdb_bind_boolean(IntPtr statement, ulong index, [MarshalAs(UnmanagedType.I1)] bool value);
         [DllImport(Lib)] internal static extern int duckdb_bind_int32(IntPtr statement, ulong index, int value);
         [DllImport(Lib)] internal static extern int duckdb_bind_int64(IntPtr statement, ulong index, long value);
-        [DllImport(Lib)] internal static extern int duckdb_bind_float(IntPtr statement, ulong index, float value);
         [DllImport(Lib)] internal static extern int duckdb_bind_double(IntPtr statement, ulong index, double value);
         [DllImport(Lib)] internal static extern int duckdb_bind_timestamp(IntPtr statement, ulong index, long microsSinceEpoch);
         [DllImport(Lib)] internal static extern int duckdb_bind_varchar_length(IntPtr statement, ulong index, byte[] value, ulong length);
@@ -71,19 +66,11 @@ namespace DuckDB.NET.Data
         [DllImport(Lib)] internal static extern int duckdb_column_type(ref DuckDBResultStruct result, ulong column);
 
         [DllImport(Lib)] [return: MarshalAs(UnmanagedType.I1)] internal static extern bool duckdb_value_is_null(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] [return: MarshalAs(UnmanagedType.I1)] internal static extern bool duckdb_value_boolean(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern sbyte duckdb_value_int8(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern short duckdb_value_int16(ref DuckDBResultStruct result, ulong column, ulong row);
         [DllImport(Lib)] internal static extern int duckdb_value_int32(ref DuckDBResultStruct result, ulong column, ulong row);
         [DllImport(Lib)] internal static extern long duckdb_value_int64(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern byte duckdb_value_uint8(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern ushort duckdb_value_uint16(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern uint duckdb_value_uint32(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern ulong duckdb_value_uint64(ref DuckDBResultStruct result, ulong column, ulong row);
         [DllImport(Lib)] internal static extern float duckdb_value_float(ref DuckDBResultStruct result, ulong column, ulong row);
         [DllImport(Lib)] internal static extern double duckdb_value_double(ref DuckDBResultStruct result, ulong column, ulong row);
         [DllImport(Lib)] internal static extern long duckdb_value_timestamp(ref DuckDBResultStruct result, ulong column, ulong row);
-        [DllImport(Lib)] internal static extern int duckdb_value_date(ref DuckDBResultStruct result, ulong column, ulong row);
         [DllImport(Lib)] internal static extern IntPtr duckdb_value_varchar(ref DuckDBResultStruct result, ulong column, ulong row);
 
         /// <summary>A .NET string as a NUL-terminated UTF-8 byte array.</summary>
