@@ -8,18 +8,16 @@
  * with a plain body (run with its parameters; SET @var = expr assigns) and SET @var = expr.
  */
 using System.Globalization;
-using System.Numerics;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Data.Sqlite;
 
 namespace SqlServerStandIn
 {
-    /// <summary>An error sent to the client as a SQL error with its SQL Server number.</summary>
+    /// <summary>An error sent to the client as a SQL error.</summary>
     public class SqlError : Exception
     {
-        public int Number;
-        public SqlError(int number, string message) : base(message) { Number = number; }
+        public SqlError(string message) : base(message) { }
     }
 
     /// <summary>The databases: name, id and SQLite file, kept in databases.tsv.</summary>
@@ -29,7 +27,7 @@ namespace SqlServerStandIn
         public static string DataFolder;
         static readonly object Lock = new object();
         static readonly List<Db> Dbs = new List<Db>();
-        public static readonly string[] Collations = { "SQL_Latin1_General_CP1_CI_AS", "SQL_Latin1_General_CP1_CS_AS", "Latin1_General_CI_AS", "Latin1_General_CS_AS", "Latin1_General_BIN" };
+        public static readonly string[] Collations = { "SQL_Latin1_General_CP1_CI_AS", "SQL_Latin1_General_CP1_CS_AS", "Latin1_General_CI_AS" };
 
         static string ListFile => Path.Combine(DataFolder, "databases.tsv");
 
@@ -60,7 +58,7 @@ namespace SqlServerStandIn
         {
             lock (Lock)
             {
-                if (Find(name) != null) throw new SqlError(1801, "Database '" + name + "' already exists. Choose a different database name.");
+                if (Find(name) != null) throw new SqlError("Database '" + name + "' already exists. Choose a different database name.");
                 Dbs.Add(new Db(Math.Max(4, Dbs.Max(d => d.Id)) + 1, name, file));
                 Save();
             }
@@ -96,7 +94,7 @@ namespace SqlServerStandIn
         static readonly Regex IfDbId = new Regex(@"^IF\s+DB_ID\s*\(\s*" + Value + @"\s*\)\s+IS\s+(?<not>NOT\s+)?NULL\s+(?<stmt>.+)$", Opt);
         static readonly Regex CreateProc = new Regex(@"^CREATE\s+PROC(?:EDURE)?\s+(?:" + Name + @"\.)?(?<n>" + Name + @")(?<params>.*?)\bAS\b(?<body>.*)$", Opt);
         static readonly Regex SetVar = new Regex(@"^SET\s+(?<var>@\w+)\s*=\s*(?<e>.+)$", Opt);
-        static readonly Regex ProcParam = new Regex(@"^\s*(?<n>@\w+)\s+(?<t>[\w\.\[\]]+(?:\s*\([^)]*\))?)(?:\s*=\s*(?<d>N?'(?:[^']|'')*'|[-+\w\.]+))?(?<out>\s+OUT(?:PUT)?)?(?:\s+READONLY)?\s*$", Opt);
+        static readonly Regex ProcParam = new Regex(@"^\s*(?<n>@\w+)\s+(?<t>[\w\.\[\]]+(?:\s*\([^)]*\))?)(?:\s*=\s*(?<d>N?'(?:[^']|'')*'|[-+\w\.]+))?(?<out>\s+OUT(?:PUT)?)?\s*$", Opt);
         static readonly Regex Shims = new Regex(@"(?<keep>'(?:[^']|'')*'|""[^""]*""|\[[^\]]*\])|\bN(?<n>'(?:[^']|'')*')|(?<isnull>\bISNULL\s*\()|(?<ident>@@IDENTITY\b)|(?<dbs>\b(?:master\.)?sys\.databases\b)|(?<coll>\bsys\.fn_helpcollations\s*\(\s*\))|(?<info>\bINFORMATION_SCHEMA\.TABLES\b)|(?<idcol>\b(?:int|integer|bigint)\s+IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?\s+PRIMARY\s+KEY\b)", RegexOptions.IgnoreCase);
         static readonly Regex Params = new Regex(@"'(?:[^']|'')*'|""[^""]*""|\[[^\]]*\]|(?<!@)(?<p>@\w+)");
 
@@ -135,19 +133,6 @@ namespace SqlServerStandIn
 
         public static string Literal(string s) => "'" + s.Replace("'", "''") + "'";
 
-        public static int ErrorNumber(Exception ex)
-        {
-            if (ex is SqlError e) return e.Number;
-            if (ex is SqliteException s)
-            {
-                if (s.Message.Contains("NOT NULL constraint")) return 515;
-                if (s.SqliteErrorCode == 19) return 2627;
-                if (s.Message.Contains("no such table")) return 208;
-                if (s.Message.Contains("syntax error")) return 102;
-            }
-            return 50000;
-        }
-
         // ---- requests ----
 
         public void RunBatch(string sql, TokenWriter w)
@@ -179,7 +164,7 @@ namespace SqlServerStandIn
                 }
                 catch (SqlError ex)
                 {
-                    w.Error(ex.Number, ex.Message, 16);
+                    w.Error(ex.Message, 16);
                     w.Done(0xFE, 0x02, 0, 0);
                     return;
                 }
@@ -197,7 +182,7 @@ namespace SqlServerStandIn
                 }
                 catch (Exception ex)
                 {
-                    w.Error(ErrorNumber(ex), ex.Message, 16);
+                    w.Error(ex.Message, 16);
                     ok = false;
                 }
                 w.U8(0x79); w.I32(0);
@@ -231,17 +216,17 @@ namespace SqlServerStandIn
                 }
                 catch (SqliteException) { }
             }
-            if (body == null) throw new SqlError(2812, "Could not find stored procedure '" + proc + "'.");
+            if (body == null) throw new SqlError("Could not find stored procedure '" + proc + "'.");
             List<ProcParamDecl> decls = ParseParams(declText);
             foreach (Param p in ps)
                 if (!decls.Any(d => d.Name.Equals(p.Name, StringComparison.OrdinalIgnoreCase)))
-                    throw new SqlError(8145, p.Name + " is not a parameter for procedure " + name + ".");
+                    throw new SqlError(p.Name + " is not a parameter for procedure " + name + ".");
             foreach (ProcParamDecl d in decls)
             {
                 Param p = ps.FirstOrDefault(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
                 if (p != null) vars[d.Name] = p.Value;
                 else if (d.HasDefault) vars[d.Name] = d.Default;
-                else throw new SqlError(201, "Procedure or function '" + name + "' expects parameter '" + d.Name + "', which was not supplied.");
+                else throw new SqlError("Procedure or function '" + name + "' expects parameter '" + d.Name + "', which was not supplied.");
             }
             return RunStatements(Split(body), vars, w, true);
         }
@@ -262,7 +247,7 @@ namespace SqlServerStandIn
             foreach (string part in parts.Where(p => p.Trim().Length > 0))
             {
                 Match m = ProcParam.Match(part);
-                if (!m.Success) throw new SqlError(102, "Incorrect syntax near '" + part.Trim() + "'.");
+                if (!m.Success) throw new SqlError("Incorrect syntax near '" + part.Trim() + "'.");
                 var d = new ProcParamDecl { Name = m.Groups["n"].Value, Output = m.Groups["out"].Success, HasDefault = m.Groups["d"].Success };
                 if (d.HasDefault) d.Default = ParseLiteral(m.Groups["d"].Value);
                 list.Add(d);
@@ -315,7 +300,7 @@ namespace SqlServerStandIn
                 try { RunStatement(s, vars, w, (byte)(inProc ? 0xFF : 0xFD)); }
                 catch (Exception ex)
                 {
-                    w.Error(ErrorNumber(ex), ex.Message, 16);
+                    w.Error(ex.Message, 16);
                     return false;
                 }
             }
@@ -324,7 +309,7 @@ namespace SqlServerStandIn
 
         string ValueOf(string v, Dictionary<string, object> vars)
         {
-            if (v.StartsWith("@")) return vars.TryGetValue(v, out object o) ? o as string ?? Convert.ToString(o, CultureInfo.InvariantCulture) : throw new SqlError(137, "Must declare the scalar variable \"" + v + "\".");
+            if (v.StartsWith("@")) return vars.TryGetValue(v, out object o) ? o as string ?? Convert.ToString(o, CultureInfo.InvariantCulture) : throw new SqlError("Must declare the scalar variable \"" + v + "\".");
             return (string)ParseLiteral(v.TrimStart('N', 'n'));
         }
 
@@ -336,13 +321,13 @@ namespace SqlServerStandIn
             if ((m = Detach.Match(s)).Success)
             {
                 string n = ValueOf(m.Groups["v"].Value, vars);
-                if (Catalog.Remove(n) == null) throw new SqlError(15010, "The database '" + n + "' does not exist. Supply a valid database name.");
+                if (Catalog.Remove(n) == null) throw new SqlError("The database '" + n + "' does not exist. Supply a valid database name.");
                 w.Done(done, 0x01, 0, 0);
             }
             else if ((m = SingleUser.Match(s)).Success)
             {
                 string n = Unquote(m.Groups["n"].Value);
-                if (Catalog.Find(n) == null) throw new SqlError(5011, "User does not have permission to alter database '" + n + "', the database does not exist, or the database is not in a state that allows access checks.");
+                if (Catalog.Find(n) == null) throw new SqlError("User does not have permission to alter database '" + n + "', the database does not exist, or the database is not in a state that allows access checks.");
                 w.Done(done, 0x01, 0, 0);
             }
             else if ((m = CreateDb.Match(s)).Success) { CreateDatabase(Unquote(m.Groups["n"].Value), m.Groups["rest"].Value); w.Done(done, 0x01, 0, 0); }
@@ -366,7 +351,7 @@ namespace SqlServerStandIn
                 cmd.Parameters.AddWithValue("@p", m.Groups["params"].Value);
                 cmd.Parameters.AddWithValue("@b", body);
                 try { cmd.ExecuteNonQuery(); }
-                catch (SqliteException) { throw new SqlError(2714, "There is already an object named '" + Unquote(m.Groups["n"].Value) + "' in the database."); }
+                catch (SqliteException) { throw new SqlError("There is already an object named '" + Unquote(m.Groups["n"].Value) + "' in the database."); }
                 w.Done(done, 0x01, 0, 0);
             }
             else if ((m = SetVar.Match(s)).Success)
@@ -412,14 +397,12 @@ namespace SqlServerStandIn
             {
                 string name = p.Groups["p"].Value;
                 if (name.Length == 0 || cmd.Parameters.Contains(name)) continue;
-                if (!vars.TryGetValue(name, out object v)) { cmd.Dispose(); throw new SqlError(137, "Must declare the scalar variable \"" + name + "\"."); }
+                if (!vars.TryGetValue(name, out object v)) { cmd.Dispose(); throw new SqlError("Must declare the scalar variable \"" + name + "\"."); }
                 cmd.Parameters.AddWithValue(name, v switch
                 {
                     null => DBNull.Value,
                     bool b => b ? 1L : 0L,
-                    decimal d => (double)d,
                     DateTime t => t.ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture),
-                    Guid g => g.ToString(),
                     _ => v
                 });
             }
@@ -431,13 +414,13 @@ namespace SqlServerStandIn
             Match f = Regex.Match(rest, @"FILENAME\s*=\s*N?'(?<f>(?:[^']|'')*)'", Opt);
             Match c = Regex.Match(rest, @"\bCOLLATE\s+(?<c>\w+)", Opt);
             if (c.Success && !Catalog.Collations.Contains(c.Groups["c"].Value, StringComparer.OrdinalIgnoreCase))
-                throw new SqlError(448, "Invalid collation '" + c.Groups["c"].Value + "'.");
-            if (Catalog.Find(name) != null) throw new SqlError(1801, "Database '" + name + "' already exists. Choose a different database name.");
+                throw new SqlError("Invalid collation '" + c.Groups["c"].Value + "'.");
+            if (Catalog.Find(name) != null) throw new SqlError("Database '" + name + "' already exists. Choose a different database name.");
             string file = f.Success ? Path.GetFullPath(f.Groups["f"].Value.Replace("''", "'")) : Path.Combine(Catalog.DataFolder, name + ".mdf");
             if (!Directory.Exists(Path.GetDirectoryName(file)))
-                throw new SqlError(5133, "Directory lookup for the file \"" + file + "\" failed with the operating system error 2(The system cannot find the file specified.).");
+                throw new SqlError("Directory lookup for the file \"" + file + "\" failed with the operating system error 2(The system cannot find the file specified.).");
             if (File.Exists(file))
-                throw new SqlError(5170, "Cannot create file '" + file + "' because it already exists. Change the file path or the file name, and retry the operation.");
+                throw new SqlError("Cannot create file '" + file + "' because it already exists. Change the file path or the file name, and retry the operation.");
             using (var db = new SqliteConnection("Data Source=" + file + ";Pooling=False"))
             {
                 db.Open();
@@ -451,9 +434,9 @@ namespace SqlServerStandIn
         void DropDatabase(string name)
         {
             if (new[] { "master", "tempdb", "model", "msdb" }.Contains(name, StringComparer.OrdinalIgnoreCase))
-                throw new SqlError(3708, "Cannot drop the database '" + name + "' because it is a system database.");
+                throw new SqlError("Cannot drop the database '" + name + "' because it is a system database.");
             Catalog.Db db = Catalog.Remove(name);
-            if (db == null) throw new SqlError(3701, "Cannot drop the database '" + name + "', because it does not exist or you do not have permission.");
+            if (db == null) throw new SqlError("Cannot drop the database '" + name + "', because it does not exist or you do not have permission.");
             File.Delete(db.File);
             File.Delete(db.File + "-journal");
         }
@@ -496,7 +479,7 @@ namespace SqlServerStandIn
     /// <summary>The TDS type of a result column or output value, chosen from its values.</summary>
     public class Column
     {
-        enum Kind { Int4, Int8, Float, Bit, DateTime, Text, Binary }
+        enum Kind { Int4, Int8, Float, Bit, DateTime, Text }
         Kind _kind;
         bool _max;
         static readonly DateTime Base = new DateTime(1900, 1, 1);
@@ -510,10 +493,9 @@ namespace SqlServerStandIn
             if (dateDecl && values.All(IsDate)) c._kind = Kind.DateTime;
             else if (decl.Contains("BIT") && values.All(v => v is long l && (l == 0 || l == 1))) c._kind = Kind.Bit;
             else if (values.Count == 0)
-                c._kind = decl.Contains("INT") ? Kind.Int4 : new[] { "REAL", "FLOA", "DOUB", "DEC", "NUM", "MONEY" }.Any(decl.Contains) ? Kind.Float : Kind.Text;
+                c._kind = decl.Contains("INT") ? Kind.Int4 : new[] { "REAL", "FLOA", "DOUB" }.Any(decl.Contains) ? Kind.Float : Kind.Text;
             else if (values.All(v => v is long)) c._kind = values.All(v => (long)v >= int.MinValue && (long)v <= int.MaxValue) ? Kind.Int4 : Kind.Int8;
             else if (values.All(v => v is long || v is double)) c._kind = Kind.Float;
-            else if (values.All(v => v is byte[])) { c._kind = Kind.Binary; c._max = values.Any(v => ((byte[])v).Length > 8000); }
             else { c._kind = Kind.Text; c._max = values.Any(v => Text(v).Length > 4000); }
             return c;
         }
@@ -522,14 +504,13 @@ namespace SqlServerStandIn
         {
             if (v == null) return new Column { _kind = declared.Type == 0x26 && declared.MaxLength == 8 ? Kind.Int8 : declared.Type == 0x26 ? Kind.Int4 : Kind.Text };
             if (v is bool || v is byte || v is short || v is int) v = Convert.ToInt64(v);
-            if (v is decimal) v = Convert.ToDouble(v);
             if (v is DateTime) return new Column { _kind = Kind.DateTime };
             var c = ForValues("", new List<object> { v });
             if (c._kind == Kind.Int4 && declared.Type == 0x26 && declared.MaxLength == 8) c._kind = Kind.Int8;
             return c;
         }
 
-        static string Text(object v) => v as string ?? (v is byte[] b ? Convert.ToHexString(b) : Convert.ToString(v, CultureInfo.InvariantCulture));
+        static string Text(object v) => v as string ?? Convert.ToString(v, CultureInfo.InvariantCulture);
 
         public void WriteTypeInfo(TokenWriter w)
         {
@@ -541,7 +522,6 @@ namespace SqlServerStandIn
                 case Kind.Bit: w.U8(0x68); w.U8(1); break;
                 case Kind.DateTime: w.U8(0x6F); w.U8(8); break;
                 case Kind.Text: w.U8(0xE7); w.U16(_max ? 0xFFFF : 8000); w.Raw(TokenWriter.Collation); break;
-                case Kind.Binary: w.U8(0xA5); w.U16(_max ? 0xFFFF : 8000); break;
             }
         }
 
@@ -549,7 +529,7 @@ namespace SqlServerStandIn
         {
             if (v == null)
             {
-                if (_kind == Kind.Text || _kind == Kind.Binary) { if (_max) w.I64(-1); else w.U16(0xFFFF); }
+                if (_kind == Kind.Text) { if (_max) w.I64(-1); else w.U16(0xFFFF); }
                 else w.U8(0);
                 return;
             }
@@ -563,7 +543,7 @@ namespace SqlServerStandIn
                     DateTime t = v is DateTime d ? d : DateTime.Parse((string)v, CultureInfo.InvariantCulture);
                     w.U8(8); w.I32((t.Date - Base).Days); w.I32((int)Math.Min(25919999, Math.Round(t.TimeOfDay.TotalMilliseconds * 0.3))); break;
                 default:
-                    byte[] bytes = _kind == Kind.Binary ? (byte[])v : Encoding.Unicode.GetBytes(Text(v));
+                    byte[] bytes = Encoding.Unicode.GetBytes(Text(v));
                     if (!_max) { w.U16(bytes.Length); w.Raw(bytes); }
                     else { w.I64(bytes.Length); if (bytes.Length > 0) { w.I32(bytes.Length); w.Raw(bytes); } w.I32(0); }
                     break;
@@ -576,18 +556,15 @@ namespace SqlServerStandIn
     {
         public byte Type;
         public int MaxLength;
-        byte _scale;
 
         public static TypeInfo Read(Reader r)
         {
             var t = new TypeInfo { Type = r.U8() };
             switch (t.Type)
             {
-                case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x24: t.MaxLength = r.U8(); break;
-                case 0x6A: case 0x6C: t.MaxLength = r.U8(); r.U8(); t._scale = r.U8(); break;
-                case 0xE7: case 0xEF: case 0xA7: case 0xAF: t.MaxLength = r.U16(); r.Bytes(5); break;
-                case 0xA5: case 0xAD: t.MaxLength = r.U16(); break;
-                default: throw new SqlError(8016, "The parameter type 0x" + t.Type.ToString("X2") + " is not served by this stand-in.");
+                case 0x26: case 0x68: case 0x6D: case 0x6F: t.MaxLength = r.U8(); break;
+                case 0xE7: t.MaxLength = r.U16(); r.Bytes(5); break;
+                default: throw new SqlError("The parameter type 0x" + t.Type.ToString("X2") + " is not served by this stand-in.");
             }
             return t;
         }
@@ -614,17 +591,10 @@ namespace SqlServerStandIn
                 case 0x26: return len == 1 ? r.U8() : len == 2 ? (long)(short)r.U16() : len == 4 ? (long)r.I32() : r.I64();
                 case 0x68: return r.U8() != 0;
                 case 0x6D: return len == 4 ? BitConverter.ToSingle(r.Bytes(4)) : BitConverter.ToDouble(r.Bytes(8));
-                case 0x6E: return len == 4 ? r.I32() / 10000m : (((long)r.I32() << 32) | (uint)r.I32()) / 10000m;
-                case 0x6F: return len == 4 ? new DateTime(1900, 1, 1).AddDays(r.U16()).AddMinutes(r.U16()) : new DateTime(1900, 1, 1).AddDays(r.I32()).AddMilliseconds(Math.Round((uint)r.I32() / 0.3));
-                case 0x24: return new Guid(r.Bytes(16));
-                default:
-                    bool positive = r.U8() == 1;
-                    var magnitude = new BigInteger(r.Bytes(len - 1), isUnsigned: true);
-                    decimal value = (decimal)magnitude / (decimal)BigInteger.Pow(10, _scale);
-                    return positive ? value : -value;
+                default: return len == 4 ? new DateTime(1900, 1, 1).AddDays(r.U16()).AddMinutes(r.U16()) : new DateTime(1900, 1, 1).AddDays(r.I32()).AddMilliseconds(Math.Round((uint)r.I32() / 0.3));
             }
         }
 
-        object Decode(byte[] b) => Type == 0xE7 || Type == 0xEF ? Encoding.Unicode.GetString(b) : Type == 0xA7 || Type == 0xAF ? Encoding.Latin1.GetString(b) : b;
+        object Decode(byte[] b) => Encoding.Unicode.GetString(b);
     }
 }

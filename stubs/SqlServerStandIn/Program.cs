@@ -71,7 +71,6 @@ namespace SqlServerStandIn
                         case 0x01: _engine.RunBatch(Encoding.Unicode.GetString(message, HeadersLength(message), message.Length - HeadersLength(message)), w); break;
                         case 0x03: _engine.RunRpc(new Reader(message, HeadersLength(message)), w); break;
                         case 0x0E: TransactionRequest(new Reader(message, HeadersLength(message)), w); break;
-                        case 0x06: w.Done(0xFD, 0x20, 0, 0); break;
                         default: throw new InvalidDataException("unsupported packet type " + type);
                     }
                     Send(0x04, w.ToArray());
@@ -166,7 +165,7 @@ namespace SqlServerStandIn
             string error = _engine.Use(database);
             if (error != null)
             {
-                w.Error(4060, "Cannot open database \"" + database + "\" requested by the login. " + error, 11);
+                w.Error("Cannot open database \"" + database + "\" requested by the login. " + error, 11);
                 w.Done(0xFD, 0x02, 0, 0);
                 return;
             }
@@ -207,7 +206,7 @@ namespace SqlServerStandIn
             }
             catch (Exception ex)
             {
-                w.Error(Engine.ErrorNumber(ex), ex.Message, 16);
+                w.Error(ex.Message, 16);
                 w.Done(0xFD, 0x02, 0, 0);
             }
         }
@@ -248,10 +247,10 @@ namespace SqlServerStandIn
             U8(token); U16(status); U16(curCmd); I64(count);
         }
 
-        public void Error(int number, string message, int severity)
+        public void Error(string message, int severity)
         {
             var t = new TokenWriter();
-            t.I32(number); t.U8(1); t.U8(severity); t.UsVarChar(message); t.BVarChar("SqlServerStandIn"); t.BVarChar(""); t.I32(1);
+            t.I32(50000); t.U8(1); t.U8(severity); t.UsVarChar(message); t.BVarChar("SqlServerStandIn"); t.BVarChar(""); t.I32(1);
             byte[] body = t.ToArray();
             U8(0xAA); U16(body.Length); Raw(body);
         }
