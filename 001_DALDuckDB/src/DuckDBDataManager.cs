@@ -153,25 +153,24 @@ namespace DAL_DuckDB
                             // always set to 'ON' here, whatever it was before.
                             cmd.CommandText = @"
                         UPDATE fileinformation 
-                        SET LastWriteTimeUtc = ?, IndexedTimeUtc = CURRENT_TIMESTAMP, Author = ?, 
-                            Title = ?, Note = ?, NrTries = ?, IndexingStatus = 'ON' 
-                        WHERE fileid = ?;
+                        SET LastWriteTimeUtc = $2, IndexedTimeUtc = CURRENT_TIMESTAMP, Author = $3, 
+                            Title = $4, Note = $5, NrTries = $6, IndexingStatus = 'ON' 
+                        WHERE fileid = $1;
                         
-                        DELETE FROM knowledgerecords WHERE fileid = ?;
+                        DELETE FROM knowledgerecords WHERE fileid = $1;
                     ";
 
                             // The SELECT parameters must be removed first, or the two old values
                             // would shift every placeholder below by two positions.
                             cmd.Parameters.Clear();
+                            // Each of the two statements binds the values from the first on, so
+                            // fileId comes first and both statements read it as $1.
+                            cmd.Parameters.Add(new DuckDBParameter { Value = fileId });
                             cmd.Parameters.Add(new DuckDBParameter { Value = lastWriteTimeUtc });
                             cmd.Parameters.Add(new DuckDBParameter { Value = (object?)author ?? DBNull.Value });
                             cmd.Parameters.Add(new DuckDBParameter { Value = (object?)title ?? DBNull.Value });
                             cmd.Parameters.Add(new DuckDBParameter { Value = (object?)note ?? DBNull.Value });
                             cmd.Parameters.Add(new DuckDBParameter { Value = nrTries });
-                            // fileId is added twice because each of the two statements has its own
-                            // placeholder for it, the UPDATE last and then the DELETE.
-                            cmd.Parameters.Add(new DuckDBParameter { Value = fileId });
-                            cmd.Parameters.Add(new DuckDBParameter { Value = fileId });
                             cmd.ExecuteNonQuery();
                         }
                         else
@@ -193,24 +192,23 @@ namespace DAL_DuckDB
 
                                 cmd.CommandText = @"
                         UPDATE fileinformation 
-                        SET LastWriteTimeUtc = ?, IndexedTimeUtc = CURRENT_TIMESTAMP, 
-                            Author = ?, Title = ?, Note = ?, NrTries = ?, IndexingStatus = ? 
-                        WHERE fileid = ?;
+                        SET LastWriteTimeUtc = $2, IndexedTimeUtc = CURRENT_TIMESTAMP, 
+                            Author = $3, Title = $4, Note = $5, NrTries = $6, IndexingStatus = $7 
+                        WHERE fileid = $1;
                         
-                        DELETE FROM knowledgerecords WHERE fileid = ?;
+                        DELETE FROM knowledgerecords WHERE fileid = $1;
                     ";
 
-                                // As in the forced branch, the old parameters are cleared so the
-                                // eight values below line up with the eight placeholders in order.
+                                // As in the forced branch, the old parameters are cleared and
+                                // fileId comes first, as $1 of both statements.
                                 cmd.Parameters.Clear();
+                                cmd.Parameters.Add(new DuckDBParameter { Value = fileId });
                                 cmd.Parameters.Add(new DuckDBParameter { Value = lastWriteTimeUtc });
                                 cmd.Parameters.Add(new DuckDBParameter { Value = (object?)author ?? DBNull.Value });
                                 cmd.Parameters.Add(new DuckDBParameter { Value = (object?)title ?? DBNull.Value });
                                 cmd.Parameters.Add(new DuckDBParameter { Value = (object?)note ?? DBNull.Value });
                                 cmd.Parameters.Add(new DuckDBParameter { Value = nrTries });
                                 cmd.Parameters.Add(new DuckDBParameter { Value = newStatus });
-                                cmd.Parameters.Add(new DuckDBParameter { Value = fileId });
-                                cmd.Parameters.Add(new DuckDBParameter { Value = fileId });
                                 cmd.ExecuteNonQuery();
                             }
                         }
@@ -391,7 +389,8 @@ namespace DAL_DuckDB
 
         /// <summary>
         /// Records are deleted first and file rows second, so no record is left pointing at a
-        /// removed file. Each call removes at most 100000 records and 10000 file rows. Exceptions
+        /// removed file. Each call removes at most 100000 records and 10000 file rows, of the files
+        /// that have no record left. Exceptions
         /// are not caught here and reach the caller.
         /// </summary>
         public async Task DeleteFileInformationAndKnowledgeRecordsAsync()
@@ -409,7 +408,8 @@ namespace DAL_DuckDB
 
                 DELETE FROM FileInformation 
                 WHERE FileId IN (
-                    SELECT FileId FROM FileInformation LIMIT 10000
+                    SELECT FileId FROM FileInformation
+                    WHERE FileId NOT IN (SELECT FileId FROM KnowledgeRecords) LIMIT 10000
                 );", conn))
                 {
                     await cmd.ExecuteNonQueryAsync();

@@ -48,7 +48,10 @@ namespace Lanrara.ai.SemanticSearch
             {
                 sError = "";
                 // CS_AS makes the database's text comparisons case- and accent-sensitive.
-                CreateDatabase(dataDirectoryAndFile, $"COLLATE SQL_Latin1_General_CP1_CS_AS", ref sError);
+                if (CreateDatabase(dataDirectoryAndFile, $"COLLATE SQL_Latin1_General_CP1_CS_AS", ref sError) == 0)
+                {
+                    throw new System.Exception(sError);
+                }
                 // Load and execute the SQL script to create the tables...
 
                 try
@@ -61,13 +64,19 @@ namespace Lanrara.ai.SemanticSearch
 
 
                     ExecuteNonQuery(sqlScript, out sError, out ex);
+                    if (ex != null)
+                    {
+                        throw new System.Exception("Failed to create tables!");
+                    }
 
                     // Procedures are created only after the table script has run.
                     sfe = "CreateProcs.sql";
                     sqlScript = System.IO.File.ReadAllText(Path.Combine(basePath, "SQL", sfe));
-                    // A negative result from the procedure script becomes an exception, which the
+                    // A failure of the procedure script (ExecuteNonQuery then hands back its
+                    // exception; a successful CREATE gives -1) becomes an exception, which the
                     // catch below handles.
-                    if (ExecuteNonQuery(sqlScript, out sError, out ex) < 0)
+                    ExecuteNonQuery(sqlScript, out sError, out ex);
+                    if (ex != null)
                     {
                         throw new System.Exception("Failed to create procedures!");
                     }
@@ -75,9 +84,10 @@ namespace Lanrara.ai.SemanticSearch
                 }
                 catch (System.Exception ex1)
                 {
-                    // Script read or execution failures are written to the console and not
-                    // rethrown, so construction still completes.
+                    // Script read or execution failures are written to the console and rethrown,
+                    // so no caller goes on with a database that lacks its tables or procedures.
                     Console.WriteLine($"Error: {ex1.Message}");
+                    throw;
                 }
             }
         }

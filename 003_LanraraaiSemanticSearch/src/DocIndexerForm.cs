@@ -948,9 +948,10 @@ namespace Lanrara.ai.SemanticSearch
                                             if (embeddings.Exception != null)
                                             {
                                                 Serilog.Log.Error(embeddings.Exception, filePathAndName);
-                                                // Stops processing further pages at the first
-                                                // failure.
-                                                break;
+                                                // Stops at the first failure and leaves the lambda
+                                                // with the row still at "up", so the next run
+                                                // retries the file.
+                                                return;
                                             }
                                             else
                                             {
@@ -961,7 +962,7 @@ namespace Lanrara.ai.SemanticSearch
                                             }
                                         }
 
-                                        // Runs after the page loop for every file that reached it.
+                                        // Runs after the page loop once every page is embedded.
                                         var updateFileIndexingStatusResult = await this._duckDBDataManager.ExecuteNonQueryAsync("UPDATE FileInformation SET IndexingStatus = 'OK' WHERE FileId = @fileId", new KeyValuePair<string, object>("FileId", fileId));
                                         if (updateFileIndexingStatusResult.Exception != null)
                                         {
@@ -1098,7 +1099,7 @@ namespace Lanrara.ai.SemanticSearch
                                         // The whole file goes in one call, along with the overlap
                                         // and token settings.
                                         var embeddings = await _knowledgeRecordManager.AddRecordAndEmbeddingOnly(fileId,
-                                                                    content,
+                                                                    content3,
                                                                     _embeddingsOverlapPercentage,
                                                                     _embeddingsMaxTokenLength);
 
@@ -1747,7 +1748,8 @@ namespace Lanrara.ai.SemanticSearch
 
         /// <summary>
         /// Deletes knowledge records first, then file rows, so no record is left pointing at a
-        /// removed file. Each click removes at most 100,000 records and 10,000 file rows. With
+        /// removed file. Each click removes at most 100,000 records and 10,000 file rows, of the
+        /// files that have no record left. With
         /// 250,000 records, for example, three clicks are needed before everything is gone. Both
         /// statements are sent in one call with no parameters, and the grid and counts are reloaded
         /// afterwards.
@@ -1769,6 +1771,7 @@ DELETE FROM FileInformation
 WHERE FileId IN (
     SELECT FileId
     FROM FileInformation
+    WHERE FileId NOT IN (SELECT FileId FROM KnowledgeRecords)
     LIMIT 10000
 );
         ";

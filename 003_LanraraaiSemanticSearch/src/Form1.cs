@@ -314,7 +314,7 @@ namespace Lanrara.ai.SemanticSearch
             // -1), empties the detail box.
             if (FoundFiles_ListBox.SelectedItem is KnowledgeRecordBasicContent selectedItem)
             {
-                contextDetailTextBox.Text = selectedItem.Title + "\n" + selectedItem.Content;
+                contextDetailTextBox.Text = selectedItem.Title + Environment.NewLine + selectedItem.Content;
             }
             else
             {

@@ -1,7 +1,7 @@
 // Replacement of the DuckDB.NET.Data provider (stand-in written for this project): DuckDBCommand
 // runs its text through the native libduckdb. The text may hold several statements; each is
-// prepared and run in turn. Unnamed parameters fill the placeholders (?, $1, $Name) by position,
-// statement after statement; named parameters ("@name", "$name" or "name") fill the placeholder
+// prepared and run in turn. Unnamed parameters fill each statement's placeholders (?, $1, $Name)
+// by position, from the first value on; named parameters ("@name", "$name" or "name") fill the placeholder
 // of that name ($name; DuckDB reads a bare @name as abs(name), so @name is taken as $name when a
 // parameter of that name is given).
 using System;
@@ -83,7 +83,6 @@ namespace DuckDB.NET.Data
                     throw new DuckDBException("The command text holds no statement.");
                 }
 
-                int nextPosition = 0;
                 for (ulong i = 0; i < count; i++)
                 {
                     NativeMethods.duckdb_prepare_extracted_statement(connection, extracted, i, out IntPtr statement);
@@ -91,7 +90,7 @@ namespace DuckDB.NET.Data
                     {
                         string? error = NativeMethods.FromUtf8(NativeMethods.duckdb_prepare_error(statement));
                         if (error != null) throw new DuckDBException(error);
-                        nextPosition = Bind(statement, nextPosition);
+                        Bind(statement);
                         results.Add(Execute(statement));
                     }
                     finally
@@ -150,9 +149,10 @@ namespace DuckDB.NET.Data
             return new string(chars);
         }
 
-        /// <summary>Binds one statement's placeholders; returns the position of the next unnamed value.</summary>
-        private int Bind(IntPtr statement, int position)
+        /// <summary>Binds one statement's placeholders; unnamed values in order from the first.</summary>
+        private void Bind(IntPtr statement)
         {
+            int position = 0;
             ulong count = NativeMethods.duckdb_nparams(statement);
             var items = _parameters.Items;
             bool byName = false;
@@ -186,7 +186,6 @@ namespace DuckDB.NET.Data
                         ?? $"Could not bind parameter {index}.");
                 }
             }
-            return position;
         }
 
         private static int BindValue(IntPtr statement, ulong index, object? value)

@@ -199,6 +199,15 @@ public class DuckDBDataManagerTests : IDisposable
 
         Assert.Equal(0, Count("SELECT COUNT(*) FROM KnowledgeRecords"));
         Assert.Equal(0, Count("SELECT COUNT(*) FROM FileInformation"));
+
+        // past the 100000 records of one call, the file keeps its row until its last record is gone
+        fileId = _manager.UpsertFileInformation("/docs", "c.txt", Written);
+        Assert.Null(_manager.ExecuteNonQuery($"INSERT INTO KnowledgeRecords (FileId, Title, Content) SELECT {fileId}, 't', 'c' FROM range(100001)").Exception);
+        await _manager.DeleteFileInformationAndKnowledgeRecordsAsync();
+        Assert.Equal(1, Count("SELECT COUNT(*) FROM KnowledgeRecords"));
+        Assert.Equal(1, Count("SELECT COUNT(*) FROM FileInformation"));
+        await _manager.DeleteFileInformationAndKnowledgeRecordsAsync();
+        Assert.Equal(0, Count("SELECT COUNT(*) FROM FileInformation"));
     }
 
     [Fact]

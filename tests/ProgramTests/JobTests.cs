@@ -56,7 +56,7 @@ namespace ProgramTests
 
             var source = Sources(main).First();
             Ui.Run(() => F<ListBox>(main, "FoundFiles_ListBox").SelectedIndex = 0);
-            Assert.Equal(source.Title + "\n" + source.Content, Ui.Run(() => F<TextBox>(main, "contextDetailTextBox").Text));
+            Assert.Equal(source.Title + Environment.NewLine + source.Content, Ui.Run(() => F<TextBox>(main, "contextDetailTextBox").Text));
             Assert.Contains("horsehair", source.Content);
 
             Ui.Run(() => F<ListBox>(main, "FoundFiles_ListBox").ContextMenuStrip.Items[0].PerformClick());

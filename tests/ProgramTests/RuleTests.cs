@@ -83,7 +83,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void Ask_WhenTheServiceCannotBeReached_ShowsCouldNotGetAnAnswer()
+        public void WhenTheServiceCannotBeReached_AskShowsCouldNotGetAnAnswer_AndIndexedFilesStayUnfinished()
         {
             StartProgram();
             string closed = "http://127.0.0.1:9/v1/";
@@ -103,6 +103,12 @@ namespace ProgramTests
 
             Assert.StartsWith("Could not get an answer from ChatGPT: ", Ui.Run(() => F<TextBox>(main, "chatGPTAnswerTextBox").Text));
             Assert.Equal("Ready", Status(main));
+
+            // a file whose embeddings fail keeps status "up", so the next run retries it
+            WritePdf(Path.Combine(Docs, "bread.pdf"), BreadText);
+            File.WriteAllText(Path.Combine(Docs, "lighthouse.txt"), LighthouseText);
+            Index(OpenIndexer(main), Docs);
+            Assert.Equal(new[] { "up", "up" }, Query("SELECT IndexingStatus FROM FileInformation").Rows.Cast<DataRow>().Select(r => r[0].ToString()));
         }
 
         [Fact]
