@@ -150,7 +150,7 @@ static public class ClsDataSetUtility
         {
 
             msgSB.AppendLine("Null dataset passed ");
-            msgSB.AppendLine("</html></body>");
+            msgSB.AppendLine("</body></html>");
             return msgSB.ToString();
         }
         msgSB.AppendLine("<p>" + msg + " START </p>");
@@ -226,6 +226,7 @@ static public class ClsDataSetUtility
 
             msgSB.AppendLine("NULL DataSet object passed for debugging !!!");
         }
+        msgSB.AppendLine("</body></html>");
         return msgSB.ToString();
 
     }

@@ -156,7 +156,7 @@ public static class ClsDataSetUtility
         if (ds == null)
         {
             sb.AppendLine("Null dataset passed ");
-            sb.AppendLine("</html></body>");
+            sb.AppendLine("</body></html>");
             return sb.ToString();
         }
         sb.AppendLine("<p>" + msg + " START </p>");
@@ -215,6 +215,7 @@ public static class ClsDataSetUtility
         }
         else
             sb.AppendLine("NULL DataSet object passed for debugging !!!");
+        sb.AppendLine("</body></html>");
         return sb.ToString();
 
         

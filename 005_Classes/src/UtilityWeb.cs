@@ -23,15 +23,15 @@ public static class UtilityWeb
     }
 
     public static DateTime SetDtTime(String value) {
-        // ParseExact with a null provider uses the current culture and yields Kind Unspecified,
+        // ParseExact uses the same fixed culture as the formatting and yields Kind Unspecified,
         // which ConvertTimeToUtc treats as machine-local time.
-        return TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(value, GetDateTimeFormat(), null));
+        return TimeZoneInfo.ConvertTimeToUtc(DateTime.ParseExact(value, GetDateTimeFormat(), new CultureInfo(GetCurrentCulture())));
     }
 
     public static DateTime? SetDate(String value) {
         if (value != "")
         {
-            DateTime d = DateTime.ParseExact(value, GetDateFormat(), null);
+            DateTime d = DateTime.ParseExact(value, GetDateFormat(), new CultureInfo(GetCurrentCulture()));
             // The parsed date has midnight as its time, so the current time of day is added first.
             DateTime DtUTC = d.Add(DateTime.Now.TimeOfDay);
             return TimeZoneInfo.ConvertTimeToUtc(DtUTC);

@@ -1,8 +1,8 @@
 /*
  * The SQL side of SqlServerStandIn (see Program.cs): runs the statements a session receives on
  * SQLite and writes the TDS tokens of the answer. Only the T-SQL that the data layers send gets
- * a shim: ISNULL, N'' literals, @@IDENTITY, INT IDENTITY PRIMARY KEY columns, db_id,
- * master.sys.databases, sys.fn_helpcollations(), INFORMATION_SCHEMA.TABLES, CREATE DATABASE
+ * a shim: ISNULL, N'' literals, @@IDENTITY, SCOPE_IDENTITY(), INT IDENTITY PRIMARY KEY columns,
+ * db_id, master.sys.databases, sys.fn_helpcollations(), INFORMATION_SCHEMA.TABLES, CREATE DATABASE
  * (its FILENAME is where the SQLite file goes), DROP DATABASE, sp_detach_db (the file stays),
  * ALTER DATABASE .. SET SINGLE_USER, IF DB_ID(..) IS [NOT] NULL <statement>, CREATE PROCEDURE
  * with a plain body (run with its parameters; SET @var = expr assigns) and SET @var = expr.
@@ -95,7 +95,7 @@ namespace SqlServerStandIn
         static readonly Regex CreateProc = new Regex(@"^CREATE\s+PROC(?:EDURE)?\s+(?:" + Name + @"\.)?(?<n>" + Name + @")(?<params>.*?)\bAS\b(?<body>.*)$", Opt);
         static readonly Regex SetVar = new Regex(@"^SET\s+(?<var>@\w+)\s*=\s*(?<e>.+)$", Opt);
         static readonly Regex ProcParam = new Regex(@"^\s*(?<n>@\w+)\s+(?<t>[\w\.\[\]]+(?:\s*\([^)]*\))?)(?:\s*=\s*(?<d>N?'(?:[^']|'')*'|[-+\w\.]+))?(?<out>\s+OUT(?:PUT)?)?\s*$", Opt);
-        static readonly Regex Shims = new Regex(@"(?<keep>'(?:[^']|'')*'|""[^""]*""|\[[^\]]*\])|\bN(?<n>'(?:[^']|'')*')|(?<isnull>\bISNULL\s*\()|(?<ident>@@IDENTITY\b)|(?<dbs>\b(?:master\.)?sys\.databases\b)|(?<coll>\bsys\.fn_helpcollations\s*\(\s*\))|(?<info>\bINFORMATION_SCHEMA\.TABLES\b)|(?<idcol>\b(?:int|integer|bigint)\s+IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?\s+PRIMARY\s+KEY\b)", RegexOptions.IgnoreCase);
+        static readonly Regex Shims = new Regex(@"(?<keep>'(?:[^']|'')*'|""[^""]*""|\[[^\]]*\])|\bN(?<n>'(?:[^']|'')*')|(?<isnull>\bISNULL\s*\()|(?<ident>@@IDENTITY\b)|(?<scope>\bSCOPE_IDENTITY\s*\(\s*\))|(?<kw>(?<!@)\bLINENO\b)|(?<dbs>\b(?:master\.)?sys\.databases\b)|(?<coll>\bsys\.fn_helpcollations\s*\(\s*\))|(?<info>\bINFORMATION_SCHEMA\.TABLES\b)|(?<idcol>\b(?:int|integer|bigint)\s+IDENTITY\s*(?:\(\s*\d+\s*,\s*\d+\s*\))?(?:\s+NOT\s+NULL)?\s+PRIMARY\s+KEY\b)", RegexOptions.IgnoreCase);
         static readonly Regex Params = new Regex(@"'(?:[^']|'')*'|""[^""]*""|\[[^\]]*\]|(?<!@)(?<p>@\w+)");
 
         SqliteConnection _conn;
@@ -223,7 +223,9 @@ namespace SqlServerStandIn
                     throw new SqlError(p.Name + " is not a parameter for procedure " + name + ".");
             foreach (ProcParamDecl d in decls)
             {
-                Param p = ps.FirstOrDefault(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase));
+                // A parameter sent with the default flag (0x02, what SqlClient sends for a null value)
+                // counts as not supplied, as on SQL Server.
+                Param p = ps.FirstOrDefault(x => x.Name.Equals(d.Name, StringComparison.OrdinalIgnoreCase) && (x.Status & 0x02) == 0);
                 if (p != null) vars[d.Name] = p.Value;
                 else if (d.HasDefault) vars[d.Name] = d.Default;
                 else throw new SqlError("Procedure or function '" + name + "' expects parameter '" + d.Name + "', which was not supplied.");
@@ -387,6 +389,10 @@ namespace SqlServerStandIn
                 m.Groups["n"].Success ? m.Groups["n"].Value :
                 m.Groups["isnull"].Success ? "IFNULL(" :
                 m.Groups["ident"].Success ? "last_insert_rowid()" :
+                // SQL Server's SCOPE_IDENTITY() is a numeric (decimal), not an int; a REAL stands in for it.
+                m.Groups["scope"].Success ? "(last_insert_rowid() * 1.0)" :
+                // LINENO is a reserved keyword in T-SQL, so SQL Server refuses it as a column name unless bracketed.
+                m.Groups["kw"].Success ? throw new SqlError("Incorrect syntax near the keyword '" + m.Value + "'.") :
                 m.Groups["dbs"].Success ? "(" + Catalog.DatabasesQuery() + ")" :
                 m.Groups["coll"].Success ? "(" + string.Join(" UNION ALL ", Catalog.Collations.Select(c => "SELECT " + Literal(c) + " AS name")) + ")" :
                 m.Groups["info"].Success ? "(SELECT " + Literal(Database) + " AS TABLE_CATALOG, 'dbo' AS TABLE_SCHEMA, name AS TABLE_NAME, CASE type WHEN 'view' THEN 'VIEW' ELSE 'BASE TABLE' END AS TABLE_TYPE FROM sqlite_master WHERE type IN ('table', 'view') AND name NOT LIKE 'sqlite%' AND name <> '__procedures')" :

@@ -92,8 +92,8 @@ public abstract class ClsDataSetUtilityTests
         Assert.Equal("<html><body>" + nl + "<p>dump START </p>" + nl + "<table>" + nl
             + "<tr><th>row number</th> <th> |0 | F1 </th>  <th> |1 | F2 </th> </tr>"
             + "<tr><td> row - | 0 | </td> <td> |0|7  </td> <td> |1|x  </td> </tr>" + nl
-            + "</table>" + nl + "<p>dump END </p>" + nl, DumpHtmlDs("dump", ds));
-        Assert.Equal("<html><body>" + nl + "Null dataset passed " + nl + "</html></body>" + nl, DumpHtmlDs("dump", null));
+            + "</table>" + nl + "<p>dump END </p>" + nl + "</body></html>" + nl, DumpHtmlDs("dump", ds));
+        Assert.Equal("<html><body>" + nl + "Null dataset passed " + nl + "</body></html>" + nl, DumpHtmlDs("dump", null));
     }
 
     [Fact]

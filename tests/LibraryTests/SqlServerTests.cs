@@ -252,9 +252,13 @@ public class SqlServerTests
             Assert.Equal(2, dal.ExecuteScalar_SP("spCount", out msg, new Dictionary<string, object>(), out ex));
         else
             Assert.Equal(2, ((DataTable)dal.GetDataTable_SP_KeyValuePair("spCount", out msg, out ex)).Rows[0][0]);
+        // a null value is passed as NULL, not left out
+        Assert.Equal(1, dal.ExecuteNonQuery_SP("spAddItem", out msg, new Dictionary<string, object> { ["Code"] = null, ["Name"] = "Gamma" }, out ex));
 
         // a parameter the procedure does not declare is a SQL error
         Assert.Equal(-1, dal.ExecuteNonQuery_SP("spAddItem", out msg, out ex, new KeyValuePair<object, object>("Nope", 1)));
+        Assert.IsType<SqlException>(ex);
+        Assert.Equal(0, dal.ExecuteNonQuery_SP("spAddItem", out msg, new Dictionary<string, object> { ["Nope"] = 1 }, out ex));
         Assert.IsType<SqlException>(ex);
     }
 
@@ -364,9 +368,11 @@ public class SqlServerTests
         Assert.Equal(-1, dm.ExecuteNonQuery("CREATE TABLE Widget (Id int IDENTITY(1,1) PRIMARY KEY, Name nvarchar(50), Qty int)", out msg, out ex));
         Assert.Equal(1, dm.ExecuteNonQuery("INSERT INTO Widget (Name, Qty) VALUES (@Name, @Qty)", out msg, out ex, new("Name", "bolt"), new("Qty", 3)));
         Assert.Equal(2, dm.INSERT_ExecuteScalar("INSERT INTO Widget (Name, Qty) VALUES (@Name, @Qty); SELECT CAST(@@IDENTITY AS int)", out msg, out ex, new("Name", "nut"), new("Qty", 4)));
+        Assert.Equal(3, dm.INSERT_ExecuteScalar("INSERT INTO Widget (Name, Qty) VALUES (@Name, @Qty); SELECT SCOPE_IDENTITY()", out msg, out ex, new("Name", "pin"), new("Qty", 1)));
         Assert.Equal("nut", dm.GetDataTable("SELECT Name FROM Widget WHERE Qty > @Qty", out msg, out ex, new KeyValuePair<string, object>("Qty", 3)).Rows[0][0]);
         Exec(cs, "CREATE PROCEDURE spWidgets @Min int AS SELECT Name FROM Widget WHERE Qty >= @Min ORDER BY Id");
         Assert.Equal(2, dm.GetDataTable_SP_KeyValuePair("spWidgets", out msg, out ex, new KeyValuePair<string, object>("Min", 3)).Rows.Count);
+        Assert.Empty(dm.GetDataTable_SP_KeyValuePair("spWidgets", out msg, out ex, new KeyValuePair<string, object>("Min", null)).Rows);
 
         // a failing statement is rolled back and reported with its parameters
         Assert.Equal(0, dm.ExecuteNonQuery("INSERT INTO Widget (Nope) VALUES (@Nope)", out msg, out ex, new KeyValuePair<string, object>("Nope", 1)));
@@ -406,6 +412,11 @@ public class SqlServerTests
         Assert.Equal(1, dm.ExecuteNonQuery_SP("spAddWidget", out msg, out ex, new KeyValuePair<object, object>("Name", "cap"), new KeyValuePair<object, object>("OUTPUT_ID", 0)));
         Assert.Equal("bolt;nut;pin;cap", Rows(cs, "SELECT Name FROM Widget ORDER BY Id"));
         Assert.Equal(4, dm.GetDataTable("SELECT * FROM Widget", out msg, out ex).Rows.Count);
+        // a failing procedure is reported through ex; one that returns no table gives null
+        Assert.Equal(0, dm.ExecuteNonQuery_SP("spAddWidget", out msg, out ex));
+        Assert.IsType<SqlException>(ex);
+        Assert.Null(dm.GetDataTable_SP_KeyValuePair("spAddWidget", out msg, out ex, new KeyValuePair<string, object>("Name", "cup"), new KeyValuePair<string, object>("OUTPUT_ID", 0)));
+        Assert.NotNull(ex);
         Assert.Equal("Store", dm.GetFileNameFromConnectionString(@"Data Source=.\SQLExpress;AttachDbFilename=C:\db\Store.mdf;Integrated Security=True"));
     }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Xunit;
 
 public class UtilityWebTests
@@ -21,6 +22,22 @@ public class UtilityWebTests
         Assert.Equal(new DateTime(2026, 12, 18), local.Date);
         Assert.InRange(DateTime.Now.TimeOfDay - local.TimeOfDay, TimeSpan.Zero, TimeSpan.FromMinutes(1));
         Assert.Null(UtilityWeb.SetDate(""));
+    }
+
+    [Fact]
+    public void SetDtTimeAndSetDateParseUsTextUnderAnotherCulture()
+    {
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH"); // Thai AM/PM designators and Buddhist calendar
+        try
+        {
+            Assert.Equal(new DateTime(2026, 12, 18, 15, 5, 0), UtilityWeb.SetDtTime("12/18/2026 03:05 PM").ToLocalTime());
+            Assert.Equal(new DateTime(2026, 12, 18), UtilityWeb.SetDate("12/18/2026").Value.ToLocalTime().Date);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Theory]

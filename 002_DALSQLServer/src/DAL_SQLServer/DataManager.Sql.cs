@@ -94,7 +94,7 @@ namespace DAL_SQLServer
                 // master database with Windows authentication, ignoring the configured string; any
                 // error is caught and only recorded in sResultMessage, so the steps after it still
                 // run.
-                SqlConnection myConn = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
+                using SqlConnection myConn = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
                 SqlCommand myCommand = new SqlCommand("", myConn);
                 myCommand.CommandText = "sys.sp_detach_db " + QuoteString(sDbName);
                 myConn.Open();
@@ -999,7 +999,7 @@ namespace DAL_SQLServer
                     myCommand.CommandType = CommandType.StoredProcedure;
                     foreach (var param in parameters)
                     {
-                        myCommand.Parameters.AddWithValue("@" + param.Key, param.Value);
+                        myCommand.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
                     }
                     SqlDataAdapter adapter = new SqlDataAdapter(myCommand);
                     myConnection.Open();
@@ -1013,7 +1013,7 @@ namespace DAL_SQLServer
             {
                 myConnection.Close();
                 sResultMessage = ex.Message;
-                exReturn = null;
+                exReturn = ex;
                 return iIdentity;
             }
             finally
@@ -1241,7 +1241,7 @@ namespace DAL_SQLServer
             sResultMessage = "";
             try
             {
-                SqlConnection myConnection = new SqlConnection(this._sConnectionString);
+                using (SqlConnection myConnection = new SqlConnection(this._sConnectionString))
                 using (var myCommand = myConnection.CreateCommand())
                 {
                     myCommand.CommandText = sQuery;
@@ -1296,7 +1296,7 @@ namespace DAL_SQLServer
                     myCommand.CommandType = CommandType.StoredProcedure;
                     foreach (var param in parameters)
                     {
-                        myCommand.Parameters.AddWithValue("@" + param.Key, param.Value);
+                        myCommand.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
                     }
                     SqlDataAdapter adapter = new SqlDataAdapter(myCommand);
                     myConnection.Open();
@@ -1336,7 +1336,7 @@ namespace DAL_SQLServer
             exReturn = null;
             try
             {
-                SqlConnection myConnection = new SqlConnection(this._sConnectionString);
+                using (SqlConnection myConnection = new SqlConnection(this._sConnectionString))
                 using (var myCommand = myConnection.CreateCommand())
                 {
                     myCommand.CommandText = sQuery;
@@ -1345,7 +1345,7 @@ namespace DAL_SQLServer
                     {
                         foreach (var param in parameters)
                         {
-                            myCommand.Parameters.AddWithValue("@" + param.Key, param.Value);
+                            myCommand.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
                         }
                     }
                     SqlDataAdapter adapter = new SqlDataAdapter(myCommand);
@@ -1420,7 +1420,7 @@ namespace DAL_SQLServer
                         if (parameters != null)
                             foreach (var param in parameters)
                             {
-                                command.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value);
+                                command.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                             }
                         connection.Open();
                         iIdentity = command.ExecuteNonQuery();
@@ -1607,7 +1607,7 @@ namespace DAL_SQLServer
                 " FROM " +
                 " tbWoComponent " +
                 " WHERE " +
-                " WorkOrderName =@sWorkOrderName AND LineNo =@iLineNo AND PartNo =@sPartNo " +
+                " WorkOrderName =@sWorkOrderName AND [LineNo] =@iLineNo AND PartNo =@sPartNo " +
                 " ;";
                 // The same three values bind all three statements; the keys are written without
                 // the @, which is added when each parameter is created.
@@ -1654,7 +1654,7 @@ namespace DAL_SQLServer
                 sSQL = " DELETE FROM " +
                 " tbPartAllocation " +
                 " WHERE " +
-                " OrderName =@sWorkOrderName AND LineNo =@iLineNo AND PartNo =@sPartNo ";
+                " OrderName =@sWorkOrderName AND [LineNo] =@iLineNo AND PartNo =@sPartNo ";
                 adapter = new SqlDataAdapter(myCommand);
                 // The lookup's three parameters are still on myCommand, so they must be cleared
                 // before the same names are bound again.
@@ -1672,7 +1672,7 @@ namespace DAL_SQLServer
                 sSQL = " DELETE FROM " +
                 " tbWoComponent " +
                 " WHERE " +
-                "  WorkOrderName =@sWorkOrderName AND LineNo =@iLineNo AND PartNo =@sPartNo ";
+                "  WorkOrderName =@sWorkOrderName AND [LineNo] =@iLineNo AND PartNo =@sPartNo ";
                 adapter = new SqlDataAdapter(myCommand);
                 adapter.SelectCommand.Parameters.Clear();
                 foreach (KeyValuePair<string, object> keyValue in listKeyValuePair)
@@ -1769,7 +1769,7 @@ namespace DAL_SQLServer
                 if (sOrderType == "WO")
                 {
                     sSQL = " SELECT " +
-                    " tbWoComponent.LineNo, " +
+                    " tbWoComponent.[LineNo], " +
                     " tbPart.PartNo, " +
                     " tbPart.PartNo, " +
                     " tbWoComponent.QtyOrdered, " +
@@ -1784,7 +1784,7 @@ namespace DAL_SQLServer
                     " AND tbWoComponent.WorkOrderName = tbWoHeader.WorkOrderName " +
                     " AND tbWoHeader.WorkOrderName = @WorkOrderName " +
                     " ORDER BY " +
-                    " tbWoComponent.LineNo " +
+                    " tbWoComponent.[LineNo] " +
                     " ;";
                     listKeyValuePair = new List<KeyValuePair<string, object>>();
                     listKeyValuePair.Add(new KeyValuePair<string, object>("WorkOrderName", sOrderName.ToString()));
@@ -1803,7 +1803,7 @@ namespace DAL_SQLServer
                 {
                     sSQL = " FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE " +
                     " SELECT " +
-                    " tbWoComponent.LineNo, " +
+                    " tbWoComponent.[LineNo], " +
                     " tbPart.PartNo, " +
                     " tbPart.PartNo, " +
                     " tbWoComponent.QtyOrdered, " +
@@ -1818,7 +1818,7 @@ namespace DAL_SQLServer
                     " AND tbWoComponent.WorkOrderName = tbWoHeader.WorkOrderName " +
                     " AND tbWoHeader.WorkOrderName = @WorkOrderName " +
                     " ORDER BY " +
-                    " tbWoComponent.LineNo " +
+                    " tbWoComponent.[LineNo] " +
                     " ;";
                     listKeyValuePair = new List<KeyValuePair<string, object>>();
                     listKeyValuePair.Add(new KeyValuePair<string, object>("WorkOrderName", sOrderName.ToString()));
@@ -1856,7 +1856,7 @@ namespace DAL_SQLServer
                     " WHERE " +
                     " OrderType = @OrderType " +
                     " AND OrderName = @OrderName " +
-                    " AND LineNo = @LineNo " +
+                    " AND [LineNo] = @LineNo " +
                     " AND PartNo = @PartNo " +
                     " AND QtyCanceled IS NULL ";
                     listKeyValuePair = new List<KeyValuePair<string, object>>();
@@ -1905,7 +1905,7 @@ namespace DAL_SQLServer
                         // count against free stock.
                         sSQL = " SELECT " +
                         " tbPartAllocation.OrderName, " +
-                        " tbPartAllocation.LineNo, " +
+                        " tbPartAllocation.[LineNo], " +
                         " tbPartAllocation.PartNo, " +
                         " tbPartAllocation.QtyAllocated, " +
                         " tbPartAllocation.LocationId, " +
@@ -1987,7 +1987,7 @@ namespace DAL_SQLServer
                                 " ( " +
                                 " OrderType, " +
                                 " OrderName, " +
-                                " LineNo, " +
+                                " [LineNo], " +
                                 " PartNo, " +
                                 " PickListNo, " +
                                 " QtyAllocated, " +

@@ -452,12 +452,11 @@ namespace DAL_SQLServer
                         // Execute the SqlCommand and get the scalar result
                         object scalarResult = cmd.ExecuteScalar();
 
-                        // The cast unboxes, so it accepts only a boxed int, and the query must
-                        // yield an int column; any other numeric type throws InvalidCastException.
-                        // A DBNull, or a null when no row comes back, leaves numOfRows empty, and
-                        // .Value then throws. In every one of these cases control goes to the
-                        // catch and the method returns 0.
-                        int? numOfRows = scalarResult != DBNull.Value ? (int?)scalarResult : null;
+                        // Convert.ToInt32 takes any numeric type, such as the decimal that
+                        // SCOPE_IDENTITY() and @@IDENTITY return. A DBNull, or a null when no row
+                        // comes back, leaves numOfRows empty, and .Value then throws; control then
+                        // goes to the catch and the method returns 0.
+                        int? numOfRows = scalarResult != DBNull.Value && scalarResult != null ? Convert.ToInt32(scalarResult) : null;
 
                         iRetValue = numOfRows.Value;
                     }
@@ -472,6 +471,7 @@ namespace DAL_SQLServer
 
                 str.AppendLine();
 
+                if (parameters != null)
                 foreach (var item in parameters)
                 {
                     str.Append("@" + item.Key);
@@ -522,6 +522,7 @@ namespace DAL_SQLServer
                                 // DataAdapter preparation
                                 dataAdapter = new SqlDataAdapter(cmd);
 
+                                if (parameters != null)
                                 foreach (var param in parameters)
                                 {
 
@@ -571,9 +572,8 @@ namespace DAL_SQLServer
         }
 
         /// <summary>
-        /// Runs the stored procedure named sQueryName and returns its first result table. Parameter
-        /// values are passed unchanged, so nulls are not converted to DBNull as they are in the
-        /// text methods.
+        /// Runs the stored procedure named sQueryName and returns its first result table. A null
+        /// parameter value is sent as DBNull, as in the text methods.
         /// </summary>
         public DataTable GetDataTable_SP_KeyValuePair(string sQueryName, out string sResultMessage, out Exception exReturn, params KeyValuePair<string, object>[] parameters)
         {
@@ -602,7 +602,7 @@ namespace DAL_SQLServer
                         {
                             foreach (var parameter in parameters)
                             {
-                                sqlCommand.Parameters.AddWithValue("@" + parameter.Key, parameter.Value);
+                                sqlCommand.Parameters.AddWithValue("@" + parameter.Key, parameter.Value ?? DBNull.Value);
                             }
                         }
 
@@ -614,6 +614,10 @@ namespace DAL_SQLServer
                         { sqlDataAdapter.Dispose(); };
                     }
                 }
+
+                // A procedure that returns no result set makes this index throw, so the catch
+                // returns null.
+                return ds.Tables[0];
             }
             catch (Exception err)
             {
@@ -623,8 +627,6 @@ namespace DAL_SQLServer
                 return null;
 
             }
-
-            return ds.Tables[0];
 
         }
 
@@ -654,7 +656,7 @@ namespace DAL_SQLServer
                     {
                         // Keys are objects and become names through ToString, so any key type
                         // works as long as its text is the parameter name without the @.
-                        cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value);
+                        cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                     }
 
                     SqlDataAdapter da = new SqlDataAdapter(cmd);
@@ -713,7 +715,7 @@ namespace DAL_SQLServer
                         {
                             foreach (var param in parameters)
                             {
-                                SqlParameter p = cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value);
+                                SqlParameter p = cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                                 // The value given for an output key is also what AddWithValue
                                 // infers the SQL type from, so an int placeholder such as 0 makes
                                 // the parameter an int.
@@ -777,7 +779,7 @@ namespace DAL_SQLServer
                     {
                         foreach (var param in parameters)
                         {
-                            SqlParameter p = cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value);
+                            SqlParameter p = cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                             if (param.Key.ToString().StartsWith("OUT"))
                             {
 
@@ -836,7 +838,7 @@ namespace DAL_SQLServer
                     {
                         foreach (var param in parameters)
                         {
-                            SqlParameter p = cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value);
+                            SqlParameter p = cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                             if (param.Key.ToString().StartsWith("OUT"))
                             {
 
@@ -905,7 +907,7 @@ namespace DAL_SQLServer
 
                     foreach (var param in parameters)
                     {
-                        cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value);
+                        cmd.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                     }
 
                     SqlDataAdapter da = new SqlDataAdapter(cmd);
@@ -924,7 +926,7 @@ namespace DAL_SQLServer
             {
                 con.Close();
                 sResultMessage = err.Message;
-                exReturn = null;
+                exReturn = err;
                 return iResult;
 
             }

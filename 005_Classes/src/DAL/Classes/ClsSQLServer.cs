@@ -136,7 +136,7 @@ namespace DAL.Classes
             {
                 // This step and the CREATE after it use a fixed connection to the local SQLExpress
                 // master database with Windows authentication, not _sConnectionString.
-                SqlConnection connection = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
+                using SqlConnection connection = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
                 SqlCommand command = new SqlCommand("", connection);
                 // sp_detach_db fails when no database of that name is attached; that error is
                 // caught into sResultMessage and the create still runs.
@@ -158,7 +158,7 @@ namespace DAL.Classes
                 // A second fixed connection runs the CREATE; if it fails, for example because
                 // files of the same names already exist in sPath, its message replaces the detach
                 // message.
-                SqlConnection connection2 = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
+                using SqlConnection connection2 = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
                 SqlCommand command2 = new SqlCommand("", connection2);
                 // Both files start at 8MB, grow by 10% at a time and are capped at 2TB.
                 command2.CommandText = @"CREATE DATABASE " + QuoteName(sDbName) +
@@ -1268,9 +1268,10 @@ namespace DAL.Classes
                     command.CommandText = sQuery;
                     command.CommandType = System.Data.CommandType.StoredProcedure;
 
-                    // Values are bound unchanged; no empty-to-NULL conversion is made here.
+                    // Values are bound unchanged but null, sent as DBNull; no empty-to-NULL conversion
+                    // is made here.
                     foreach ( KeyValuePair<string, object> parameter in parameters )
-                        command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value);
+                        command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value ?? DBNull.Value);
 
                     SqlDataAdapter adapter = new SqlDataAdapter(command);
                     sqlConnection.Open();
@@ -1282,7 +1283,7 @@ namespace DAL.Classes
             {
                 sqlConnection.Close();
                 sResultMessage = ex.Message;
-                exReturn = null;
+                exReturn = ex;
                 return iLineCounter;
             }
             finally
@@ -1548,7 +1549,7 @@ namespace DAL.Classes
 
             try
             {
-                SqlConnection sqlConnection = new SqlConnection(_sConnectionString);
+                using SqlConnection sqlConnection = new SqlConnection(_sConnectionString);
 
                 using ( var command = sqlConnection.CreateCommand() )
                 {
@@ -1665,7 +1666,7 @@ namespace DAL.Classes
 
             try
             {
-                SqlConnection sqlConnection = new SqlConnection(_sConnectionString);
+                using SqlConnection sqlConnection = new SqlConnection(_sConnectionString);
 
                 using ( var command = sqlConnection.CreateCommand() )
                 {
@@ -1678,7 +1679,7 @@ namespace DAL.Classes
                     if ( parameters != null )
                     {
                         foreach ( KeyValuePair<string, object> parameter in parameters )
-                            command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value);
+                            command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value ?? DBNull.Value);
                     }
 
                     SqlDataAdapter adapter = new SqlDataAdapter(command);
@@ -1721,7 +1722,7 @@ namespace DAL.Classes
                         if ( parameters != null )
                         {
                             foreach ( KeyValuePair<string, object> parameter in parameters )
-                                command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value);
+                                command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value ?? DBNull.Value);
                         }
 
                         SqlDataAdapter adapter = new SqlDataAdapter(command);
@@ -1733,6 +1734,10 @@ namespace DAL.Classes
                         sqlConnection.Close();
                     }
                 }
+
+                // A procedure that returns no result set leaves the DataSet without tables, so
+                // this read throws and the catch returns null.
+                return ds.Tables[0];
             }
             catch ( Exception ex )
             {
@@ -1740,11 +1745,6 @@ namespace DAL.Classes
                 exReturn = ex;
                 return null;
             }
-
-            // This read is outside the try: a procedure that returns no result set leaves the
-            // DataSet without tables, and Tables[0] then throws IndexOutOfRangeException to the
-            // caller instead of returning null.
-            return ds.Tables[0];
         }
 
         /// <summary>
@@ -1796,9 +1796,9 @@ namespace DAL.Classes
                         if ( parameters != null )
                         {
                             // Keys are object and become names through concatenation with @;
-                            // values are bound unchanged.
+                            // values are bound unchanged but null, sent as DBNull.
                             foreach ( var parameter in parameters )
-                                command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value);
+                                command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value ?? DBNull.Value);
                         }
 
                         sqlConnection.Open();
@@ -1940,7 +1940,7 @@ namespace DAL.Classes
 				tbWoComponent 
 				WHERE 
 				WorkOrderName =@sWorkOrderName 
-				AND LineNo =@iLineNo 
+				AND [LineNo] =@iLineNo 
 				AND PartNo =@sPartNo 
 				;";
 
@@ -2000,7 +2000,7 @@ namespace DAL.Classes
 				tbPartAllocation 
 				WHERE 
 				OrderName =@sWorkOrderName 
-				AND LineNo =@iLineNo 
+				AND [LineNo] =@iLineNo 
 				AND PartNo =@sPartNo ";
 
                 // Allocations for the line are deleted first; both deletes share the transaction,
@@ -2031,7 +2031,7 @@ namespace DAL.Classes
 				tbWoComponent 
 				WHERE 
 				WorkOrderName =@sWorkOrderName 
-				AND LineNo =@iLineNo 
+				AND [LineNo] =@iLineNo 
 				AND PartNo =@sPartNo ";
 
                 adapter = new SqlDataAdapter(command);
@@ -2138,7 +2138,7 @@ namespace DAL.Classes
                 {
                     //  Get parts to be allocated
                     sSQL = " SELECT "
-                    + " tbWoComponent.LineNo, "
+                    + " tbWoComponent.[LineNo], "
                     + " tbPart.PartNo, "
                     + " tbPart.PartNo, "
                     + " tbWoComponent.QtyOrdered, "
@@ -2153,7 +2153,7 @@ namespace DAL.Classes
                     + " AND tbWoComponent.WorkOrderName = tbWoHeader.WorkOrderName "
                     + " AND tbWoHeader.WorkOrderName = @WorkOrderName "
                     + " ORDER BY "
-                    + " tbWoComponent.LineNo "
+                    + " tbWoComponent.[LineNo] "
                     + " ;";
 
                     List<KeyValuePair<string, object>> listKeyValuePair2 = new List<KeyValuePair<string, object>>();
@@ -2183,7 +2183,7 @@ namespace DAL.Classes
                     //  Get parts to be allocated
                     sSQL = @" FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE FUTURE 
                     SELECT
-                    tbWoComponent.LineNo,
+                    tbWoComponent.[LineNo],
                     tbPart.PartNo,
                     tbPart.PartNo,
                     tbWoComponent.QtyOrdered,
@@ -2198,7 +2198,7 @@ namespace DAL.Classes
                     AND tbWoComponent.WorkOrderName = tbWoHeader.WorkOrderName
                     AND tbWoHeader.WorkOrderName = @WorkOrderName
                     ORDER BY
-                    tbWoComponent.LineNo
+                    tbWoComponent.[LineNo]
                     ;";
 
                     List<KeyValuePair<string, object>> listKeyValuePair2 = new List<KeyValuePair<string, object>>();
@@ -2246,7 +2246,7 @@ namespace DAL.Classes
 					WHERE 
 					OrderType = @OrderType 
 					AND OrderName = @OrderName 
-					AND LineNo = @LineNo 
+					AND [LineNo] = @LineNo 
 					AND PartNo = @PartNo 
 					AND QtyCanceled IS NULL ";
 
@@ -2313,7 +2313,7 @@ namespace DAL.Classes
                         DataSet ds3 = new DataSet();
                         sSQL = " SELECT "
                         + " tbPartAllocation.OrderName, "
-                        + " tbPartAllocation.LineNo, "
+                        + " tbPartAllocation.[LineNo], "
                         + " tbPartAllocation.PartNo, "
                         + " tbPartAllocation.QtyAllocated, "
                         + " tbPartAllocation.LocationId, "
@@ -2402,7 +2402,7 @@ namespace DAL.Classes
 
                                 + " OrderType, "
                                 + " OrderName, "
-                                + " LineNo, "
+                                + " [LineNo], "
                                 + " PartNo, "
                                 + " PickListNo, "
 
