@@ -109,7 +109,7 @@ namespace DAL_SQLServer
 
             try
             {
-                SqlConnection myConn = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
+                using SqlConnection myConn = new SqlConnection(@"Data Source=.\SQLExpress;database=Master;Integrated Security=True;");
                 SqlCommand myCommand = new SqlCommand("", myConn);
                 // Creates the database on that same fixed instance with an 8 MB data file and an 8
                 // MB log file, each allowed to grow by 10% up to 2 TB; logical names get the _data
