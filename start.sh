@@ -7,11 +7,11 @@ set -euo pipefail
 cd "$(dirname "$0")"
 root="$PWD"
 port=5055
-app="$root/003_LanraraaiSemanticSearch/bin/Debug/net48/LanraraaiSemanticSearch.exe"
+app="$root/LanraraaiSemanticSearch/bin/Debug/net48/LanraraaiSemanticSearch.exe"
 standin="$root/stubs/OpenAIStandIn/bin/Debug/net10.0/OpenAIStandIn.dll"
 explorer_dir="$root/stubs/Explorer/bin/Debug/net48"
 
-[ -f "$app" ] || dotnet build 003_LanraraaiSemanticSearch/LanraraaiSemanticSearch.csproj
+[ -f "$app" ] || dotnet build LanraraaiSemanticSearch/LanraraaiSemanticSearch.csproj
 [ -f "$standin" ] || dotnet build stubs/OpenAIStandIn/OpenAIStandIn.csproj
 [ -f "$explorer_dir/explorer.exe" ] || dotnet build stubs/Explorer/Explorer.csproj
 
@@ -36,6 +36,6 @@ if [ -z "${DISPLAY:-}" ]; then
 fi
 
 export PATH="$explorer_dir:$PATH"
-export FONTCONFIG_FILE="$root/003_LanraraaiSemanticSearch/fonts.conf"
+export FONTCONFIG_FILE="$root/LanraraaiSemanticSearch/fonts.conf"
 cd "$(dirname "$app")"
 mono "$app"

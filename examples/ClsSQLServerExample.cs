@@ -4,13 +4,13 @@ using System.Data;
 using System.IO;
 using DAL.Classes;
 
-// 005: ClsSQLServer against the SQL Server stand-in: creates a database, a table, writes rows
+// ClsSQLServer against the SQL Server stand-in: creates a database, a table, writes rows
 // from a DataTable in one transaction and reads them back.
 public static class ClsSQLServerExample
 {
     public static void Run()
     {
-        Console.WriteLine("== 005 ClsSQLServer (SQL Server stand-in)");
+        Console.WriteLine("== ClsSQLServer (SQL Server stand-in)");
         using (var server = new SqlServerStandInProcess())
         {
             var sql = new ClsSQLServer();

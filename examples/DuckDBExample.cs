@@ -4,12 +4,12 @@ using System.Data;
 using System.IO;
 using DAL_DuckDB;
 
-// 001: DuckDBDataManager on a DuckDB file: tables, a file upsert, knowledge records, read back.
+// DuckDBDataManager on a DuckDB file: tables, a file upsert, knowledge records, read back.
 public static class DuckDBExample
 {
     public static void Run()
     {
-        Console.WriteLine("== 001 DuckDBDataManager");
+        Console.WriteLine("== DuckDBDataManager");
         string folder = Path.Combine(Path.GetTempPath(), "duckdb-example-" + Guid.NewGuid().ToString("N"));
         string file = Path.Combine(folder, "index.duckdb");
         try

@@ -4,13 +4,13 @@ using System.Data;
 using System.IO;
 using DAL.Classes;
 
-// 005: ClsSQLServer inventory against the SQL Server stand-in: the shipped InventorySchema.sql,
+// ClsSQLServer inventory against the SQL Server stand-in: the shipped InventorySchema.sql,
 // then a part's stock before and after a receipt and an issue.
 public static class InventoryExample
 {
     public static void Run()
     {
-        Console.WriteLine("== 005 ClsSQLServer inventory (SQL Server stand-in)");
+        Console.WriteLine("== ClsSQLServer inventory (SQL Server stand-in)");
         using (var server = new SqlServerStandInProcess())
         {
             var sql = new ClsSQLServer();

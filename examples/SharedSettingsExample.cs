@@ -1,12 +1,12 @@
 using System;
 using SharedSolutionLibrary;
 
-// 004: settings read from this example's appsettings.json.
+// settings read from this example's appsettings.json.
 public static class SharedSettingsExample
 {
     public static void Run()
     {
-        Console.WriteLine("== 004 SharedClass: settings from appsettings.json");
+        Console.WriteLine("== SharedClass: settings from appsettings.json");
         Console.WriteLine($"AppName:               {SharedClass.appName}");
         Console.WriteLine($"DataDirectoryAndFileDEV: {SharedClass.DataDirectoryAndFileDEV}");
         Console.WriteLine($"DefaultDatabaseNameDEV: {SharedClass.DefaultDatabaseNameDEV}");

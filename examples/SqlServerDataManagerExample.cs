@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using DAL_SQLServer;
 
-// 002: SqlServerDataManager and SqlServerDataManagerNEW<T> against the SQL Server stand-in:
+// SqlServerDataManager and SqlServerDataManagerNEW<T> against the SQL Server stand-in:
 // writes rows with parameters and a stored procedure, reads them back as a table and as records.
 public static class SqlServerDataManagerExample
 {
@@ -15,7 +15,7 @@ public static class SqlServerDataManagerExample
 
     public static void Run()
     {
-        Console.WriteLine("== 002 SqlServerDataManager (SQL Server stand-in)");
+        Console.WriteLine("== SqlServerDataManager (SQL Server stand-in)");
         using (var server = new SqlServerStandInProcess())
         {
             string msg = "";

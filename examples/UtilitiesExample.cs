@@ -1,11 +1,11 @@
-extern alias DAL005;
+extern alias Classes;
 
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Reflection;
 
-// 005: UtilityWeb dates, IP test and e-mail template; ClsDataSetUtility on a small table.
+// UtilityWeb dates, IP test and e-mail template; ClsDataSetUtility on a small table.
 public static class UtilitiesExample
 {
     public class Part
@@ -16,7 +16,7 @@ public static class UtilitiesExample
 
     public static void Run()
     {
-        Console.WriteLine("== 005 UtilityWeb");
+        Console.WriteLine("== UtilityWeb");
         DateTime utc = UtilityWeb.SetDtTime("12/18/2026 03:05 PM");
         Console.WriteLine($"SetDtTime(\"12/18/2026 03:05 PM\") local -> UTC: {utc:u}");
         Console.WriteLine($"FormatDtTime(that UTC) in Central time: {UtilityWeb.FormatDtTime(utc)}");
@@ -26,7 +26,7 @@ public static class UtilitiesExample
         Console.WriteLine(UtilityWeb.EmailBodyReplace("#title#: #EmailOpeningSalutationStart# Ann#EmailOpeningSalutationEnd# #MainMessage# #EmailClosingSalutation# #footer#",
             "Order", "", "Dear", ",", "", "your parts have shipped.", "Regards,", "", "", "Shop"));
 
-        Console.WriteLine("== 005 ClsDataSetUtility");
+        Console.WriteLine("== ClsDataSetUtility");
         DataTable parts = new DataTable("Parts");
         parts.Columns.Add("Id", typeof(int));
         parts.Columns.Add("Name", typeof(string));
@@ -34,22 +34,22 @@ public static class UtilitiesExample
         parts.Rows.Add(2, "nut");
         parts.Rows.Add(3, "washer");
 
-        DataTable picked = DAL005::ClsDataSetUtility.SelectToTable(parts, "Name LIKE '%T'", "Id DESC");
-        Console.WriteLine($"SelectToTable(Name LIKE '%T', Id DESC) columns {(DAL005::ClsDataSetUtility.GetColumnsFromDT(picked))}: "
-            + string.Join(", ", DAL005::ClsDataSetUtility.OneColumnDataTableToListOfString(picked, "Name")));
+        DataTable picked = Classes::ClsDataSetUtility.SelectToTable(parts, "Name LIKE '%T'", "Id DESC");
+        Console.WriteLine($"SelectToTable(Name LIKE '%T', Id DESC) columns {(Classes::ClsDataSetUtility.GetColumnsFromDT(picked))}: "
+            + string.Join(", ", Classes::ClsDataSetUtility.OneColumnDataTableToListOfString(picked, "Name")));
 
         DataRow[] rows = parts.Select("Id > 1");
-        DataTable copied = DAL005::ClsDataSetUtility.DataRowToDataTable(ref rows);
-        foreach (Part p in DAL005::ClsDataSetUtility.ConvertDataTableToList<Part>(copied))
+        DataTable copied = Classes::ClsDataSetUtility.DataRowToDataTable(ref rows);
+        foreach (Part p in Classes::ClsDataSetUtility.ConvertDataTableToList<Part>(copied))
             Console.WriteLine($"ConvertDataTableToList<Part>: Id={p.Id} Name={p.Name}");
 
         PropertyInfo[] properties = typeof(Part).GetProperties();
         object first = new Part();
-        DAL005::ClsDataSetUtility.MapProperties(parts, ref properties, ref first);
+        Classes::ClsDataSetUtility.MapProperties(parts, ref properties, ref first);
         Console.WriteLine($"MapProperties first row: Id={((Part)first).Id} Name={((Part)first).Name}");
 
         DataSet ds = new DataSet();
         ds.Tables.Add(copied);
-        Console.Write(DAL005::ClsDataSetUtility.DumpHtmlDs("Parts", ref ds));
+        Console.Write(Classes::ClsDataSetUtility.DumpHtmlDs("Parts", ref ds));
     }
 }

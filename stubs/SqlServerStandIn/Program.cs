@@ -1,6 +1,6 @@
 /*
  * SqlServerStandIn: a small local stand-in for SQL Server, for the tests and the example of the
- * SQL Server data layers (002 DAL_SQLServer, 005 Classes), since no SQL Server runs here.
+ * SQL Server data layers (DAL_SQLServer, Classes), since no SQL Server runs here.
  * It listens on 127.0.0.1:<port> (first argument) and speaks the part of the TDS protocol that
  * System.Data.SqlClient sends: PRELOGIN without encryption, LOGIN7 (any login; the database it
  * names, else master), SQL batches, RPC (sp_executesql with typed parameters, stored procedures

@@ -1,5 +1,5 @@
 // Replacement of the Toxy document parser library's plain-text parser: only the members that
-// 003_LanraraaiSemanticSearch (DocIndexerForm) calls — ParserContext(path),
+// LanraraaiSemanticSearch (DocIndexerForm) calls — ParserContext(path),
 // ParserFactory.CreateText(context) and ITextParser.Parse(), which returns the file's text.
 using System;
 using System.IO;

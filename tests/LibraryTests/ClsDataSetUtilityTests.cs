@@ -1,5 +1,5 @@
-extern alias DAL002;
-extern alias DAL005;
+extern alias DAL_SQLServer;
+extern alias Classes;
 
 using System.Collections.Generic;
 using System.Data;
@@ -7,7 +7,7 @@ using System.Linq;
 using System.Reflection;
 using Xunit;
 
-// 002 and 005 each hold a global ClsDataSetUtility; the same tests run against both.
+// DAL_SQLServer and Classes each hold a global ClsDataSetUtility; the same tests run against both.
 public abstract class ClsDataSetUtilityTests
 {
     protected abstract DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive);
@@ -121,22 +121,22 @@ public abstract class ClsDataSetUtilityTests
 
 public class ClsDataSetUtility002Tests : ClsDataSetUtilityTests
 {
-    protected override DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive) => DAL002::ClsDataSetUtility.SelectToTable(dt, filter, sort, caseSensitive);
-    protected override DataTable DataRowToDataTable(DataRow[] drs) => DAL002::ClsDataSetUtility.DataRowToDataTable(ref drs);
-    protected override List<T> ConvertDataTableToList<T>(DataTable dt) => DAL002::ClsDataSetUtility.ConvertDataTableToList<T>(dt);
-    protected override List<string> OneColumnDataTableToListOfString(DataTable dt, string column) => DAL002::ClsDataSetUtility.OneColumnDataTableToListOfString(dt, column);
-    protected override string DumpHtmlDs(string msg, DataSet ds) => DAL002::ClsDataSetUtility.DumpHtmlDs(msg, ref ds);
-    protected override string GetColumnsFromDT(DataTable dt) => DAL002::ClsDataSetUtility.GetColumnsFromDT(dt);
-    protected override void MapProperties(DataTable dt, PropertyInfo[] properties, object viewModel) => DAL002::ClsDataSetUtility.MapProperties(dt, ref properties, ref viewModel);
+    protected override DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive) => DAL_SQLServer::ClsDataSetUtility.SelectToTable(dt, filter, sort, caseSensitive);
+    protected override DataTable DataRowToDataTable(DataRow[] drs) => DAL_SQLServer::ClsDataSetUtility.DataRowToDataTable(ref drs);
+    protected override List<T> ConvertDataTableToList<T>(DataTable dt) => DAL_SQLServer::ClsDataSetUtility.ConvertDataTableToList<T>(dt);
+    protected override List<string> OneColumnDataTableToListOfString(DataTable dt, string column) => DAL_SQLServer::ClsDataSetUtility.OneColumnDataTableToListOfString(dt, column);
+    protected override string DumpHtmlDs(string msg, DataSet ds) => DAL_SQLServer::ClsDataSetUtility.DumpHtmlDs(msg, ref ds);
+    protected override string GetColumnsFromDT(DataTable dt) => DAL_SQLServer::ClsDataSetUtility.GetColumnsFromDT(dt);
+    protected override void MapProperties(DataTable dt, PropertyInfo[] properties, object viewModel) => DAL_SQLServer::ClsDataSetUtility.MapProperties(dt, ref properties, ref viewModel);
 }
 
 public class ClsDataSetUtility005Tests : ClsDataSetUtilityTests
 {
-    protected override DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive) => DAL005::ClsDataSetUtility.SelectToTable(dt, filter, sort, caseSensitive);
-    protected override DataTable DataRowToDataTable(DataRow[] drs) => DAL005::ClsDataSetUtility.DataRowToDataTable(ref drs);
-    protected override List<T> ConvertDataTableToList<T>(DataTable dt) => DAL005::ClsDataSetUtility.ConvertDataTableToList<T>(dt);
-    protected override List<string> OneColumnDataTableToListOfString(DataTable dt, string column) => DAL005::ClsDataSetUtility.OneColumnDataTableToListOfString(dt, column);
-    protected override string DumpHtmlDs(string msg, DataSet ds) => DAL005::ClsDataSetUtility.DumpHtmlDs(msg, ref ds);
-    protected override string GetColumnsFromDT(DataTable dt) => DAL005::ClsDataSetUtility.GetColumnsFromDT(dt);
-    protected override void MapProperties(DataTable dt, PropertyInfo[] properties, object viewModel) => DAL005::ClsDataSetUtility.MapProperties(dt, ref properties, ref viewModel);
+    protected override DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive) => Classes::ClsDataSetUtility.SelectToTable(dt, filter, sort, caseSensitive);
+    protected override DataTable DataRowToDataTable(DataRow[] drs) => Classes::ClsDataSetUtility.DataRowToDataTable(ref drs);
+    protected override List<T> ConvertDataTableToList<T>(DataTable dt) => Classes::ClsDataSetUtility.ConvertDataTableToList<T>(dt);
+    protected override List<string> OneColumnDataTableToListOfString(DataTable dt, string column) => Classes::ClsDataSetUtility.OneColumnDataTableToListOfString(dt, column);
+    protected override string DumpHtmlDs(string msg, DataSet ds) => Classes::ClsDataSetUtility.DumpHtmlDs(msg, ref ds);
+    protected override string GetColumnsFromDT(DataTable dt) => Classes::ClsDataSetUtility.GetColumnsFromDT(dt);
+    protected override void MapProperties(DataTable dt, PropertyInfo[] properties, object viewModel) => Classes::ClsDataSetUtility.MapProperties(dt, ref properties, ref viewModel);
 }

@@ -1,5 +1,5 @@
 -- Test data: the FileInformation, KnowledgeRecords and CompletionChoices definitions, copied as text from
--- 003_LanraraaiSemanticSearch/src/CreateNewDB_Tool_Duck.cs (the program's first-run table definitions).
+-- LanraraaiSemanticSearch/src/CreateNewDB_Tool_Duck.cs (the program's first-run table definitions).
 
 -- FileInformation_DEFINITION
             CREATE SEQUENCE FileInformationSeq START 1;

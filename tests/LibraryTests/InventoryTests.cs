@@ -5,7 +5,7 @@ using System.Linq;
 using System.IO;
 using Xunit;
 
-// The inventory operations of ClsSQLServer (005) and SqlServerDataManager (002), each test run
+// The inventory operations of ClsSQLServer (Classes) and SqlServerDataManager (DAL_SQLServer), each test run
 // through both layers against the SQL Server stand-in, on a fresh database holding the shipped
 // InventorySchema.sql.
 [Collection("SqlServerStandIn")]
@@ -23,7 +23,7 @@ public class InventoryTests
     (dynamic dal, string cs) NewInventory(string layer, string seed)
     {
         string cs = _server.NewDatabase();
-        dynamic dal = layer == "005"
+        dynamic dal = layer == "Classes"
             ? new DAL.Classes.ClsSQLServer { sConnectionString = cs }
             : new DAL_SQLServer.SqlServerDataManager(cs);
         string sSchema = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "InventorySchema.sql"));
@@ -43,8 +43,8 @@ public class InventoryTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void ReceiptThenIssueMovesStockAndWritesTransactions(string layer)
     {
         var (dal, cs) = NewInventory(layer,
@@ -65,8 +65,8 @@ public class InventoryTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void MoveWritesIssueAndReceiptUnderOnePartTransId(string layer)
     {
         var (dal, cs) = NewInventory(layer,
@@ -82,8 +82,8 @@ public class InventoryTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void FailingStepRollsBackEveryEarlierOne(string layer)
     {
         // the move reduces A1 and then fails inserting the destination row without a warehouse
@@ -99,8 +99,8 @@ public class InventoryTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void AllocatingWorkOrderTakesSmallestLocationsFirstUnderNewPickList(string layer)
     {
         // free stock: C3 2 less order 2002's open 1, B2 5, A1 20; order 1001 line 1 has an open
@@ -127,8 +127,8 @@ public class InventoryTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void DeletingComponentIsRefusedOnceQuantityWasReceived(string layer)
     {
         var (dal, cs) = NewInventory(layer,
@@ -146,8 +146,8 @@ public class InventoryTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void NewWorkOrderHeaderIsInserted(string layer)
     {
         var (dal, cs) = NewInventory(layer, "");

@@ -7,8 +7,8 @@ using System.Linq;
 using DAL_SQLServer;
 using Xunit;
 
-// The text, stored-procedure and administration jobs of ClsSQLServer (005) and
-// SqlServerDataManager (002), each run through both layers, and SqlServerDataManagerNEW<T>,
+// The text, stored-procedure and administration jobs of ClsSQLServer (Classes) and
+// SqlServerDataManager (DAL_SQLServer), each run through both layers, and SqlServerDataManagerNEW<T>,
 // all over TDS against the SQL Server stand-in, each test on a fresh database.
 [Collection("SqlServerStandIn")]
 public class SqlServerTests
@@ -25,7 +25,7 @@ public class SqlServerTests
     (dynamic dal, string cs) NewItems(string layer, params (string code, string name, int qty)[] rows)
     {
         string cs = _server.NewDatabase();
-        dynamic dal = layer == "005"
+        dynamic dal = layer == "Classes"
             ? new DAL.Classes.ClsSQLServer { sConnectionString = cs }
             : new SqlServerDataManager(cs);
         Exec(cs, Table);
@@ -62,8 +62,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void PlainTextCommandsCountRowsAndReportErrors(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -80,8 +80,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void PairsAndDictionaryBindTheirValues(string layer)
     {
         var (dal, cs) = NewItems(layer, ("A", "Alpha", 1));
@@ -95,8 +95,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void DataTableRowsRunInOneTransaction(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -113,8 +113,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void DataTableRowsWithUpdateStampsAndLastIdentity(string layer)
     {
         var (dal, cs) = NewItems(layer, ("A", "Alpha", 1));
@@ -134,8 +134,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void SelectThenInsertSkipsExistingRowsAndMatchesNullKeys(string layer)
     {
         var (dal, cs) = NewItems(layer, (null, "NoCode", 1), ("A", "Alpha", 1));
@@ -148,8 +148,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void UpsertInsertsThenUpdates(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -164,8 +164,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void UpdateOrInsertAndInsertAndUpdate(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -184,8 +184,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void ScriptRunsBatchBetweenGoLines(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -199,8 +199,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void PairsInsertGivesTheNewIdentity(string layer)
     {
         var (dal, cs) = NewItems(layer, ("A", "Alpha", 1));
@@ -215,7 +215,7 @@ public class SqlServerTests
     [Fact]
     public void ClsSQLServerTablesFromPlainTextAndPairs()
     {
-        var (dal, cs) = NewItems("005", ("A", "Alpha", 1), (null, "Beta", 2));
+        var (dal, cs) = NewItems("Classes", ("A", "Alpha", 1), (null, "Beta", 2));
         string msg;
         Exception ex;
         DataTable all = dal.GetDataTable("SELECT Code, Qty FROM tbItem ORDER BY Id", out msg, out ex);
@@ -234,8 +234,8 @@ public class SqlServerTests
     const string ItemsByCode = "CREATE PROCEDURE dbo.spItemsByCode (@Code nvarchar(20)) AS BEGIN SELECT Code, Name FROM tbItem WHERE Code = @Code; END";
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void StoredProceduresRunByName(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -248,7 +248,7 @@ public class SqlServerTests
         Assert.Equal(1, dal.ExecuteNonQuery_SP("spAddItem", out msg, out ex, new KeyValuePair<object, object>("Code", "B"), new KeyValuePair<object, object>("Name", "Beta")));
         DataTable dt = dal.GetDataTable_SP("spItemsByCode", out msg, new Dictionary<string, object> { ["Code"] = "B" }, out ex);
         Assert.Equal("B|Beta", string.Join("|", dt.Rows[0].ItemArray));
-        if (layer == "002")
+        if (layer == "DAL_SQLServer")
             Assert.Equal(2, dal.ExecuteScalar_SP("spCount", out msg, new Dictionary<string, object>(), out ex));
         else
             Assert.Equal(2, ((DataTable)dal.GetDataTable_SP_KeyValuePair("spCount", out msg, out ex)).Rows[0][0]);
@@ -263,8 +263,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void StoredProcedurePerRowInOneTransaction(string layer)
     {
         var (dal, cs) = NewItems(layer);
@@ -296,11 +296,11 @@ public class SqlServerTests
         Assert.Equal("Unknown collation: NoSuchCollation", msg);
     }
 
-    static dynamic Admin(string layer) => layer == "005" ? new DAL.Classes.ClsSQLServer() : new SqlServerDataManager();
+    static dynamic Admin(string layer) => layer == "Classes" ? new DAL.Classes.ClsSQLServer() : new SqlServerDataManager();
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void DeleteDatabaseDropsIt(string layer)
     {
         string name = "Drop" + layer;
@@ -312,8 +312,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void DeleteAllNonSysDatabasesDropsEveryUserDatabase(string layer)
     {
         using (var own = new SqlServerStandInFixture())
@@ -328,8 +328,8 @@ public class SqlServerTests
     }
 
     [Theory]
-    [InlineData("005")]
-    [InlineData("002")]
+    [InlineData("Classes")]
+    [InlineData("DAL_SQLServer")]
     public void SchemaTablesListTheDatabaseTables(string layer)
     {
         var (dal, cs) = NewItems(layer);

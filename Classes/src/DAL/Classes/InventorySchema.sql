@@ -1,5 +1,5 @@
--- Inventory tables used by the inventory operations of ClsSQLServer (005) and
--- SqlServerDataManager (002): part receipt, issue and move, allocation by order,
+-- Inventory tables used by the inventory operations of ClsSQLServer (Classes) and
+-- SqlServerDataManager (DAL_SQLServer): part receipt, issue and move, allocation by order,
 -- work-order components and headers. Run once on an empty database.
 
 CREATE TABLE tbPart (
