@@ -54,20 +54,20 @@ namespace DAL_SQLServer
             int iRetValue = 0;
 
             // Create and open a connection to the database
-            using (SqlConnection conPrinter = new SqlConnection(_sConnectionString))
+            using (SqlConnection con = new SqlConnection(_sConnectionString))
             {
                 // The try sits inside the using so that a failure in Open is also reported through
                 // the out-values, while the using still disposes the connection.
                 try
                 {
                     // Open the connection to the database
-                    conPrinter.Open();
+                    con.Open();
 
                     // Execute the SQL statement and get the number of records affected
 
                     // Create a SqlCommand object
 
-                    using (SqlCommand cmd = new SqlCommand(sSQL, conPrinter))
+                    using (SqlCommand cmd = new SqlCommand(sSQL, con))
                     {
                         // Execute the SqlCommand and get the number of rows affected
                         iRetValue = cmd.ExecuteNonQuery();
@@ -429,15 +429,15 @@ namespace DAL_SQLServer
             try
             {
                 // Create and open a connection to the database
-                using (SqlConnection conPrinter = new SqlConnection(_sConnectionString))
+                using (SqlConnection con = new SqlConnection(_sConnectionString))
                 {
                     // Open the connection to the database
-                    conPrinter.Open();
+                    con.Open();
 
                     // Execute the SQL statement and get the value it returns
 
                     // Create a SqlCommand object
-                    using (SqlCommand cmd = new SqlCommand(sSQL, conPrinter))
+                    using (SqlCommand cmd = new SqlCommand(sSQL, con))
 
                     {
                         cmd.CommandType = CommandType.Text;
@@ -454,11 +454,11 @@ namespace DAL_SQLServer
 
                         // Convert.ToInt32 takes any numeric type, such as the decimal that
                         // SCOPE_IDENTITY() and @@IDENTITY return. A DBNull, or a null when no row
-                        // comes back, leaves numOfRows empty, and .Value then throws; control then
+                        // comes back, leaves newId empty, and .Value then throws; control then
                         // goes to the catch and the method returns 0.
-                        int? numOfRows = scalarResult != DBNull.Value && scalarResult != null ? Convert.ToInt32(scalarResult) : null;
+                        int? newId = scalarResult != DBNull.Value && scalarResult != null ? Convert.ToInt32(scalarResult) : null;
 
-                        iRetValue = numOfRows.Value;
+                        iRetValue = newId.Value;
                     }
 
 
