@@ -292,7 +292,6 @@ namespace DAL_SQLServer
             {
                 try
                 {
-                    SqlDataAdapter da = new SqlDataAdapter(sSQL, myConn);
                     // The name is bracket-quoted inline with each closing bracket doubled, the
                     // same rule as QuoteName; this step forces other sessions off the database,
                     // and its error only sets sResultMessage.
@@ -413,7 +412,7 @@ namespace DAL_SQLServer
             exReturn = null;
             try
             {
-                int iIdentity;
+                int iRowsAffected;
                 using (SqlConnection myConnection = new SqlConnection(this._sConnectionString))
                 {
                     using (SqlCommand myCommand = new SqlCommand(sSQL, myConnection))
@@ -432,11 +431,11 @@ namespace DAL_SQLServer
                         myConnection.Open();
                         // The value returned is the rows-affected count from ExecuteNonQuery, not
                         // an identity value, and it is -1 for statements that report no row count.
-                        iIdentity = myCommand.ExecuteNonQuery();
+                        iRowsAffected = myCommand.ExecuteNonQuery();
                     }
                 }
                 sResultMessage = "";
-                return iIdentity;
+                return iRowsAffected;
             }
             catch (Exception ex)
             {
@@ -469,7 +468,6 @@ namespace DAL_SQLServer
         /// </summary>
         public int ExecuteNonQuery(string sSQL, out string sResultMessage, out Exception exReturn)
         {
-            int iRowsAffected;
             // Any values in sSQL must already be written into the text by the caller, since
             // nothing is bound; CreateDatabaseOLD, for one, passes text built with QuoteName and
             // QuoteString.
@@ -479,19 +477,17 @@ namespace DAL_SQLServer
             try
             {
                 myConnection.Open();
-                SqlCommand cmd = (SqlCommand)myConnection.CreateCommand();
+                SqlCommand cmd = myConnection.CreateCommand();
                 cmd.CommandText = sSQL;
                 // The count is -1 for DDL, or when the batch reports no count, so a successful
                 // CREATE returns -1 while a failure returns 0.
-                iRowsAffected = cmd.ExecuteNonQuery();
-                return iRowsAffected;
+                return cmd.ExecuteNonQuery();
             }
             catch (Exception ex)
             {
                 sResultMessage = ex.Message;
                 exReturn = ex;
-                iRowsAffected = 0;
-                return iRowsAffected;
+                return 0;
             }
             finally
             {
@@ -643,7 +639,7 @@ namespace DAL_SQLServer
             using (SqlConnection myConnection = new SqlConnection(this._sConnectionString))
             {
                 myConnection.Open();
-                SqlCommand myCommand = (SqlCommand)myConnection.CreateCommand();
+                SqlCommand myCommand = myConnection.CreateCommand();
                 SqlTransaction myTrans = myConnection.BeginTransaction("SampleTransaction");
 
                 myCommand.Connection = myConnection;
@@ -988,7 +984,7 @@ namespace DAL_SQLServer
             // Calls the stored procedure named by sQuery and binds each dictionary entry as "@"
             // plus its key, so the keys must match the procedure's parameter names without the @.
             exReturn = null;
-            int iIdentity = 0;
+            int iRowsAffected = 0;
             sResultMessage = "";
             SqlConnection myConnection = new SqlConnection(this._sConnectionString);
             try
@@ -1001,11 +997,10 @@ namespace DAL_SQLServer
                     {
                         myCommand.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
                     }
-                    SqlDataAdapter adapter = new SqlDataAdapter(myCommand);
                     myConnection.Open();
                     // The result is the rows-affected count the procedure reports, -1 when it sets
                     // NOCOUNT ON; on failure it stays 0 and sResultMessage holds the error text.
-                    iIdentity = myCommand.ExecuteNonQuery();
+                    iRowsAffected = myCommand.ExecuteNonQuery();
                     myConnection.Close();
                 }
             }
@@ -1014,7 +1009,7 @@ namespace DAL_SQLServer
                 myConnection.Close();
                 sResultMessage = ex.Message;
                 exReturn = ex;
-                return iIdentity;
+                return iRowsAffected;
             }
             finally
             {
@@ -1023,7 +1018,7 @@ namespace DAL_SQLServer
                 myConnection.Close();
                 myConnection.Dispose();
             }
-            return iIdentity;
+            return iRowsAffected;
         }
 
         /// <summary>
@@ -1043,7 +1038,7 @@ namespace DAL_SQLServer
             using (SqlConnection myConnection = new SqlConnection(this._sConnectionString))
             {
                 myConnection.Open();
-                SqlCommand myCommand = (SqlCommand)myConnection.CreateCommand();
+                SqlCommand myCommand = myConnection.CreateCommand();
                 myCommand.CommandType = CommandType.StoredProcedure;
                 SqlTransaction myTrans = myConnection.BeginTransaction("SampleTransaction");
 
@@ -1191,7 +1186,7 @@ namespace DAL_SQLServer
             try
             {
                 myConnection.Open();
-                var cmd = (SqlCommand)myConnection.CreateCommand();
+                var cmd = myConnection.CreateCommand();
                 cmd.CommandText = sSQL;
 
                 // A NULL value and an empty result both give 0, since the DBNull check catches the
@@ -1298,7 +1293,6 @@ namespace DAL_SQLServer
                     {
                         myCommand.Parameters.AddWithValue("@" + param.Key, param.Value ?? DBNull.Value);
                     }
-                    SqlDataAdapter adapter = new SqlDataAdapter(myCommand);
                     myConnection.Open();
                     iIdentity = Convert.ToInt32(myCommand.ExecuteScalar());
                     myConnection.Close();
@@ -1401,10 +1395,10 @@ namespace DAL_SQLServer
         public int ExecuteNonQuery_SP(string sQueryName, out string sResultMessage, out Exception exReturn, params KeyValuePair<object, object>[] parameters)
         {
             // Calls the stored procedure with the given pairs bound as "@" plus each key's text;
-            // iIdentity starts at -1, so a failure before the call completes returns -1, which is
-            // also what a procedure with NOCOUNT ON returns, and only exReturn tells the two
-            // apart.
-            int iIdentity = -1;
+            // iRowsAffected starts at -1, so a failure before the call completes returns -1,
+            // which is also what a procedure with NOCOUNT ON returns, and only exReturn tells the
+            // two apart.
+            int iRowsAffected = -1;
             sResultMessage = "";
             exReturn = null;
             try
@@ -1423,7 +1417,7 @@ namespace DAL_SQLServer
                                 command.Parameters.AddWithValue("@" + param.Key?.ToString(), param.Value ?? DBNull.Value);
                             }
                         connection.Open();
-                        iIdentity = command.ExecuteNonQuery();
+                        iRowsAffected = command.ExecuteNonQuery();
                         connection.Close();
                     }
                 }
@@ -1432,10 +1426,10 @@ namespace DAL_SQLServer
             {
                 sResultMessage = ex.Message;
                 exReturn = ex;
-                return iIdentity;
+                return iRowsAffected;
             }
 
-            return iIdentity;
+            return iRowsAffected;
         }
 
         /// <summary>
@@ -2301,7 +2295,7 @@ namespace DAL_SQLServer
                     // A before quantity of 0 takes the insert path and any other value the update
                     // path; both store before plus moved, so receiving 4 where 6 are held sets Qty
                     // to 10.
-                    if (Convert.ToDouble(dQtyBeforeReceive) == 0)
+                    if (dQtyBeforeReceive == 0)
                     {
                         sSQL = " INSERT INTO " +
                         " tbPartLocation " +
@@ -2403,7 +2397,7 @@ namespace DAL_SQLServer
                     // Issuing the whole quantity deletes the location's stock row instead of
                     // leaving a zero; otherwise the row keeps the difference, so issuing 5 of 12
                     // leaves 7.
-                    if (Convert.ToDouble(dQtyBeforeIssue) - Convert.ToDouble(txtQtyBeingMoved) == 0)
+                    if (dQtyBeforeIssue - Convert.ToDouble(txtQtyBeingMoved) == 0)
                     {
                         sSQL = " DELETE " +
                         " FROM " +
@@ -2526,7 +2520,7 @@ namespace DAL_SQLServer
                     #region Update tbPartLocation Issue
                     // As with an issue, moving the whole quantity out deletes the source row
                     // instead of keeping a zero quantity.
-                    if (Convert.ToDouble(dQtyBeforeIssue) - Convert.ToDouble(txtQtyBeingMoved) == 0)
+                    if (dQtyBeforeIssue - Convert.ToDouble(txtQtyBeingMoved) == 0)
                     {
                         sSQL = " DELETE " +
                         " FROM " +
@@ -2585,7 +2579,7 @@ namespace DAL_SQLServer
                     #region Update tbPartLocation Receipt
                     // The receipt side follows the receipt rule: a before quantity of 0 inserts a
                     // new stock row, any other updates the existing one to before plus moved.
-                    if (Convert.ToDouble(dQtyBeforeReceive) == 0)
+                    if (dQtyBeforeReceive == 0)
                     {
                         sSQL = " INSERT INTO " +
                         " tbPartLocation " +

@@ -203,13 +203,12 @@ namespace DAL.Classes
                 }.ConnectionString;
 
                 // Check if the directory exists, and create it if it doesn't
-                string folderPath = filePath;
                 // The folder is created on the machine running this code, but SQL Server writes
                 // the files itself, so the same path must also be reachable and writable by the
                 // server process.
-                if (!Directory.Exists(folderPath))
+                if (!Directory.Exists(filePath))
                 {
-                    Directory.CreateDirectory(folderPath);
+                    Directory.CreateDirectory(filePath);
                 }
 
                 // The script to create the database
@@ -408,8 +407,6 @@ namespace DAL.Classes
 
             try
             {
-                SqlDataAdapter adapter = new SqlDataAdapter(QueryString, MasterConnection);
-
                 try
                 {
                     QueryString = "ALTER DATABASE " + QuoteName(dbName) + " SET SINGLE_USER WITH ROLLBACK IMMEDIATE";
@@ -557,24 +554,24 @@ namespace DAL.Classes
             {
                 sResultMessage = ex.Message;
 
-                System.Text.StringBuilder iItemList = new System.Text.StringBuilder();
+                System.Text.StringBuilder sbParams = new System.Text.StringBuilder();
 
-                iItemList.AppendLine();
+                sbParams.AppendLine();
 
                 foreach ( var keyValuePair in listKeyValuePair )
                 {
                     if ( keyValuePair.Value == null )
                     {
-                        iItemList.Append("@" + keyValuePair.Key.ToString());
-                        iItemList.Append(DBNull.Value);
+                        sbParams.Append("@" + keyValuePair.Key.ToString());
+                        sbParams.Append(DBNull.Value);
                     }
                     else
                     {
-                        iItemList.Append("@" + keyValuePair.Key.ToString());
-                        iItemList.Append(keyValuePair.Value);
+                        sbParams.Append("@" + keyValuePair.Key.ToString());
+                        sbParams.Append(keyValuePair.Value);
                     }
 
-                    iItemList.AppendLine();
+                    sbParams.AppendLine();
                 }
 
                 exReturn = ex;
@@ -626,24 +623,24 @@ namespace DAL.Classes
             {
                 sResultMessage = ex.Message;
 
-                System.Text.StringBuilder iItemList = new System.Text.StringBuilder();
+                System.Text.StringBuilder sbParams = new System.Text.StringBuilder();
 
-                iItemList.AppendLine();
+                sbParams.AppendLine();
 
                 foreach ( var keyValuePair in parameters )
                 {
                     if ( keyValuePair.Value.ToString().Length == 0 )
                     {
-                        iItemList.Append("@" + keyValuePair.Key.ToString());
-                        iItemList.Append(DBNull.Value);
+                        sbParams.Append("@" + keyValuePair.Key.ToString());
+                        sbParams.Append(DBNull.Value);
                     }
                     else
                     {
-                        iItemList.Append("@" + keyValuePair.Key.ToString());
-                        iItemList.Append(keyValuePair.Value);
+                        sbParams.Append("@" + keyValuePair.Key.ToString());
+                        sbParams.Append(keyValuePair.Value);
                     }
 
-                    iItemList.AppendLine();
+                    sbParams.AppendLine();
                 }
 
                 exReturn = ex;
@@ -671,9 +668,7 @@ namespace DAL.Classes
                     using ( var command = database.CreateCommand() )
                     {
                         command.CommandText = sSQL;
-                        int iLineCounter = command.ExecuteNonQuery();
-
-                        return iLineCounter;
+                        return command.ExecuteNonQuery();
                     }
                 }
             }
@@ -697,7 +692,7 @@ namespace DAL.Classes
             // transaction, so batches that succeeded before a failure stay applied.
             sResultMessage = "";
             exReturn = null;
-            int LinesCreated = 0;
+            int iRowsAffected = 0;
             SqlConnection database = new SqlConnection(_sConnectionString);
 
             try
@@ -720,12 +715,12 @@ namespace DAL.Classes
                                 // Each batch overwrites the count, so the method returns the rows
                                 // affected by the last non-empty batch: batches affecting 3 and
                                 // then 5 rows return 5.
-                                LinesCreated = command.ExecuteNonQuery();
+                                iRowsAffected = command.ExecuteNonQuery();
                             }
                         }
                     }
 
-                    return LinesCreated;
+                    return iRowsAffected;
                 }
             }
             catch ( Exception ex )
@@ -1273,7 +1268,6 @@ namespace DAL.Classes
                     foreach ( KeyValuePair<string, object> parameter in parameters )
                         command.Parameters.AddWithValue("@" + parameter.Key, parameter.Value ?? DBNull.Value);
 
-                    SqlDataAdapter adapter = new SqlDataAdapter(command);
                     sqlConnection.Open();
                     iLineCounter = command.ExecuteNonQuery();
                     sqlConnection.Close();
@@ -2735,7 +2729,7 @@ namespace DAL.Classes
                     iLineCounter = command.ExecuteNonQuery();
 
                     // Update existing part location
-                    if ( Convert.ToDouble(dBeforeQty) == 0 )
+                    if ( dBeforeQty == 0 )
                     {
                         // A before quantity of 0 is taken to mean that no row exists, so a new
                         // tbPartLocation row is inserted with the received quantity. Otherwise the
@@ -2868,7 +2862,7 @@ namespace DAL.Classes
                 {
                     // Issuing the whole quantity removes the location row instead of leaving a
                     // zero: 8 on hand with 8 issued deletes it, while 3 issued updates it to 5.
-                    if ( Convert.ToDouble(dBeforeQty2) - Convert.ToDouble(txtQtyBeingMoved) == 0 )
+                    if ( dBeforeQty2 - Convert.ToDouble(txtQtyBeingMoved) == 0 )
                     {
                         sSQL = " DELETE "
                         + " FROM "
@@ -3016,7 +3010,7 @@ namespace DAL.Classes
                     // The source side is handled first with the issue rule: an emptied row is
                     // deleted, anything else is reduced. Moving 6 from a location holding 10
                     // leaves 4.
-                    if ( Convert.ToDouble(dBeforeQty2) - Convert.ToDouble(txtQtyBeingMoved) == 0 )
+                    if ( dBeforeQty2 - Convert.ToDouble(txtQtyBeingMoved) == 0 )
                     {
                         sSQL = " DELETE "
                         + " FROM "
@@ -3084,7 +3078,7 @@ namespace DAL.Classes
                     command.ExecuteNonQuery();
 
                     // Update existing part location
-                    if ( Convert.ToDouble(dBeforeQty) == 0 )
+                    if ( dBeforeQty == 0 )
                     {
                         // The destination side follows with the receipt rule: holding 4 and
                         // receiving the 6 moved gives 10, or a new row of 6 when it held nothing.
