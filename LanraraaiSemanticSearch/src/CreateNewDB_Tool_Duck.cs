@@ -172,20 +172,20 @@ EmbeddingVector FLOAT[],
             _result = new DAL_DuckDB.ResultOrException<int>() { Result = 0 };
 
             // Any exception from this probe is taken to mean the store has not been set up yet.
-            var invrResult = base.ExecuteNonQuery("SELECT 1 FROM FileInformation");
+            var stepResult = base.ExecuteNonQuery("SELECT 1 FROM FileInformation");
             // To basically test if the database exists...
             // If not create a new database and necessary tables
-            if (invrResult.Exception != null)
+            if (stepResult.Exception != null)
             {
-                Log.Error(invrResult.Exception, "-");
+                Log.Error(stepResult.Exception, "-");
                 // Creates the database named by the Data Source value of the stored connection
                 // string.
-                invrResult = CreateDatabase(GetDatabaseNameFromConnectionString(_defaultConnection));
+                stepResult = CreateDatabase(GetDatabaseNameFromConnectionString(_defaultConnection));
 
-                if (invrResult.Exception != null)
+                if (stepResult.Exception != null)
                 {
-                    _result = invrResult;
-                    Log.Error(invrResult.Exception, "-");
+                    _result = stepResult;
+                    Log.Error(stepResult.Exception, "-");
                 }
 
                 {
@@ -195,59 +195,59 @@ EmbeddingVector FLOAT[],
                     // and usage tables before CompletionResponse, because of the foreign keys. The
                     // views, which use CREATE OR REPLACE, come last because they select from these
                     // tables. A failing step is logged and the remaining steps still run.
-                    invrResult = base.ExecuteNonQuery(FileInformation_DEFINITION);
-                    if (invrResult.Exception != null)
+                    stepResult = base.ExecuteNonQuery(FileInformation_DEFINITION);
+                    if (stepResult.Exception != null)
                     {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
                     }
-                    invrResult = base.ExecuteNonQuery(KnowledgeRecords_DEFINITION);
-                    if (invrResult.Exception != null)
+                    stepResult = base.ExecuteNonQuery(KnowledgeRecords_DEFINITION);
+                    if (stepResult.Exception != null)
                     {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
-                    }
-
-                    invrResult = base.ExecuteNonQuery(CompletionChoices_DEFINITION);
-                    if (invrResult.Exception != null)
-                    {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
                     }
 
-                    invrResult = base.ExecuteNonQuery(CompletionUsage_DEFINITION);
-                    if (invrResult.Exception != null)
+                    stepResult = base.ExecuteNonQuery(CompletionChoices_DEFINITION);
+                    if (stepResult.Exception != null)
                     {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
                     }
 
-                    invrResult = base.ExecuteNonQuery(CompletionResponse_DEFINITION);
-                    if (invrResult.Exception != null)
+                    stepResult = base.ExecuteNonQuery(CompletionUsage_DEFINITION);
+                    if (stepResult.Exception != null)
                     {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
                     }
 
-                    invrResult = base.ExecuteNonQuery(view_GetAllIndexedFiles_DEFINITION);
-                    if (invrResult.Exception != null)
+                    stepResult = base.ExecuteNonQuery(CompletionResponse_DEFINITION);
+                    if (stepResult.Exception != null)
                     {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
                     }
 
-                    invrResult = base.ExecuteNonQuery(view_CountExistingData_DEFINITION);
-                    if (invrResult.Exception != null)
+                    stepResult = base.ExecuteNonQuery(view_GetAllIndexedFiles_DEFINITION);
+                    if (stepResult.Exception != null)
                     {
-                        _result = invrResult;
-                        Log.Error(invrResult.Exception, "-");
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
+                    }
+
+                    stepResult = base.ExecuteNonQuery(view_CountExistingData_DEFINITION);
+                    if (stepResult.Exception != null)
+                    {
+                        _result = stepResult;
+                        Log.Error(stepResult.Exception, "-");
                     }
 
                 }
             }
             // Returns the result of the last step executed, which is the probe itself when the
             // store already exists. The latest failure is kept separately in _result.
-            return invrResult;
+            return stepResult;
         }
 
 

@@ -257,18 +257,18 @@ namespace Lanrara.ai.SemanticSearch
             try
             {
 
-                 (string text, List<KnowledgeRecordBasicContent> files) realQuestion = await _chatGPT
+                 (string text, List<KnowledgeRecordBasicContent> files) answer = await _chatGPT
                     .GetChatGPTAnswerForQuestionAsync(_promptHeader, askChatGPTTextBox.Text, lowDetailRadioButton.Checked);
 
-                chatGPTAnswerTextBox.Text = realQuestion.text;
+                chatGPTAnswerTextBox.Text = answer.text;
                 // Assumes the service returns a non-null list. The panel appears only when at
                 // least one source record came back.
-                if (realQuestion.files.Count > 0)
+                if (answer.files.Count > 0)
                 {
                     contextPanel.Visible = true;
                     // Binding selects the first item by default. Setting the index to -1 clears
                     // that selection, so the detail box stays empty until the user picks a record.
-                    FoundFiles_ListBox.DataSource = realQuestion.files;
+                    FoundFiles_ListBox.DataSource = answer.files;
                     FoundFiles_ListBox.DisplayMember = "DisplayText";
                     FoundFiles_ListBox.SelectedIndex = -1;
                 }
