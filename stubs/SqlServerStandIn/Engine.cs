@@ -594,7 +594,7 @@ namespace SqlServerStandIn
             if (len == 0) return null;
             switch (Type)
             {
-                case 0x26: return len == 1 ? r.U8() : len == 2 ? (long)(short)r.U16() : len == 4 ? (long)r.I32() : r.I64();
+                case 0x26: return len == 1 ? r.U8() : len == 2 ? (long)(short)r.U16() : len == 4 ? r.I32() : r.I64();
                 case 0x68: return r.U8() != 0;
                 case 0x6D: return len == 4 ? BitConverter.ToSingle(r.Bytes(4)) : BitConverter.ToDouble(r.Bytes(8));
                 default: return len == 4 ? new DateTime(1900, 1, 1).AddDays(r.U16()).AddMinutes(r.U16()) : new DateTime(1900, 1, 1).AddDays(r.I32()).AddMilliseconds(Math.Round((uint)r.I32() / 0.3));

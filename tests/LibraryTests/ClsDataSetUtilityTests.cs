@@ -119,7 +119,7 @@ public abstract class ClsDataSetUtilityTests
     }
 }
 
-public class ClsDataSetUtility002Tests : ClsDataSetUtilityTests
+public class ClsDataSetUtilityDalSqlServerTests : ClsDataSetUtilityTests
 {
     protected override DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive) => DAL_SQLServer::ClsDataSetUtility.SelectToTable(dt, filter, sort, caseSensitive);
     protected override DataTable DataRowToDataTable(DataRow[] drs) => DAL_SQLServer::ClsDataSetUtility.DataRowToDataTable(ref drs);
@@ -130,7 +130,7 @@ public class ClsDataSetUtility002Tests : ClsDataSetUtilityTests
     protected override void MapProperties(DataTable dt, PropertyInfo[] properties, object viewModel) => DAL_SQLServer::ClsDataSetUtility.MapProperties(dt, ref properties, ref viewModel);
 }
 
-public class ClsDataSetUtility005Tests : ClsDataSetUtilityTests
+public class ClsDataSetUtilityClassesTests : ClsDataSetUtilityTests
 {
     protected override DataTable SelectToTable(DataTable dt, string filter, string sort, bool caseSensitive) => Classes::ClsDataSetUtility.SelectToTable(dt, filter, sort, caseSensitive);
     protected override DataTable DataRowToDataTable(DataRow[] drs) => Classes::ClsDataSetUtility.DataRowToDataTable(ref drs);

@@ -8,7 +8,7 @@ using DAL_DuckDB;
 using Xunit;
 
 /// <summary>
-/// L1: DuckDBDataManager on a real DuckDB file in a temporary folder, its tables made from the
+/// DuckDBDataManager on a real DuckDB file in a temporary folder, its tables made from the
 /// program's own definitions (DuckDBTables.sql).
 /// </summary>
 public class DuckDBDataManagerTests : IDisposable

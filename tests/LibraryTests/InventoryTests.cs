@@ -52,16 +52,16 @@ public class InventoryTests
             "INSERT INTO tbLocationWarehouse (WarehouseName, LocationId, Active) VALUES ('W1', 'A1', 0);");
         string msg = "";
 
-        Assert.Equal(1, (int)dal.AddPartTransaction(1, "P1", "PO", "received", "W1", "A1", "", "", "", "", "10", "7", Dt, ref msg));
+        Assert.Equal(1, dal.AddPartTransaction(1, "P1", "PO", "received", "W1", "A1", "", "", "", "", "10", "7", Dt, ref msg));
         Assert.Equal("A1|10", Rows(cs, "SELECT LocationId, Qty FROM tbPartLocation"));
         Assert.Equal("True", Rows(cs, "SELECT Active FROM tbLocationWarehouse"));
-        Assert.Equal(1, (int)dal.AddPartTransaction(2, "P1", "", "", "", "", "SCRAP", "issued", "W1", "A1", "4", "7", Dt, ref msg));
+        Assert.Equal(1, dal.AddPartTransaction(2, "P1", "", "", "", "", "SCRAP", "issued", "W1", "A1", "4", "7", Dt, ref msg));
         Assert.Equal("A1|6", Rows(cs, "SELECT LocationId, Qty FROM tbPartLocation"));
 
         Assert.Equal("1|MANUAL REC|PO|A1|0|10|7", Rows(cs, "SELECT PartTransId, TransType, ReasonId, ToLocationId, BeforeQty, Qty, UpdtUser FROM tbPartTranReceive"));
         Assert.Equal("2|MANUAL ISSUE|SCRAP|A1|10|4", Rows(cs, "SELECT PartTransId, TransType, ReasonId, FromLocationId, BeforeQty, Qty FROM tbPartTranIssue"));
         // the next id from tbSequence follows the two taken above
-        Assert.Equal(3, (int)dal.GetSequence("PartTransId", ref msg));
+        Assert.Equal(3, dal.GetSequence("PartTransId", ref msg));
     }
 
     [Theory]
@@ -74,7 +74,7 @@ public class InventoryTests
             "INSERT INTO tbLocationWarehouse (WarehouseName, LocationId, Active) VALUES ('W1', 'B2', 0);");
         string msg = "";
 
-        Assert.Equal(1, (int)dal.AddPartTransaction(4, "P1", "", "moved", "W1", "B2", "", "", "W1", "A1", "6", "7", Dt, ref msg));
+        Assert.Equal(1, dal.AddPartTransaction(4, "P1", "", "moved", "W1", "B2", "", "", "W1", "A1", "6", "7", Dt, ref msg));
 
         Assert.Equal("A1|4;B2|6", Rows(cs, "SELECT LocationId, Qty FROM tbPartLocation ORDER BY LocationId"));
         Assert.Equal("1|LOCATION OUT|A1|10", Rows(cs, "SELECT PartTransId, ReasonId, FromLocationId, BeforeQty FROM tbPartTranIssue"));
@@ -91,7 +91,7 @@ public class InventoryTests
             "INSERT INTO tbPartLocation (WarehouseName, LocationId, PartNo, Qty) VALUES ('W1', 'A1', 'P1', 10);");
         string msg = "";
 
-        Assert.Equal(0, (int)dal.AddPartTransaction(4, "P1", "", "moved", "", "B2", "", "", "W1", "A1", "6", "7", Dt, ref msg));
+        Assert.Equal(0, dal.AddPartTransaction(4, "P1", "", "moved", "", "B2", "", "", "W1", "A1", "6", "7", Dt, ref msg));
 
         Assert.NotEqual("", msg);
         Assert.Equal("A1|10", Rows(cs, "SELECT LocationId, Qty FROM tbPartLocation"));
@@ -117,7 +117,7 @@ public class InventoryTests
         string msg;
         Exception ex;
 
-        Assert.Equal(3, (int)dal.InsertInto_tbPartAllocationByOrder("WO", 1001, Dt, "7", out msg, out ex));
+        Assert.Equal(3, dal.InsertInto_tbPartAllocationByOrder("WO", 1001, Dt, "7", out msg, out ex));
 
         Assert.Null(ex);
         // the open allocation is canceled (8 allocated less 3 issued), order 2002's is kept
@@ -138,9 +138,9 @@ public class InventoryTests
         string msg;
         Exception ex;
 
-        Assert.Equal(0, (int)dal.DeleteFrom_tbWoComponent("1001", 1, "P1", out msg, out ex));
+        Assert.Equal(0, dal.DeleteFrom_tbWoComponent("1001", 1, "P1", out msg, out ex));
         Assert.Equal("Part cannot be removed because qty has already been received!", msg);
-        Assert.Equal(1, (int)dal.DeleteFrom_tbWoComponent("1001", 2, "P2", out msg, out ex));
+        Assert.Equal(1, dal.DeleteFrom_tbWoComponent("1001", 2, "P2", out msg, out ex));
 
         Assert.Equal("1|0", Rows(cs, "SELECT [LineNo], (SELECT COUNT(*) FROM tbPartAllocation) FROM tbWoComponent"));
     }
@@ -153,7 +153,7 @@ public class InventoryTests
         var (dal, cs) = NewInventory(layer, "");
         string msg = "";
 
-        Assert.Equal(1, (int)dal.InsertNewWoHeader("1001", "P1", "2026-02-01", "OPEN", "7", Dt, ref msg));
+        Assert.Equal(1, dal.InsertNewWoHeader("1001", "P1", "2026-02-01", "OPEN", "7", Dt, ref msg));
 
         Assert.Equal("1001|P1|OPEN|7", Rows(cs, "SELECT WorkOrderName, PartNo, OrdStatus, UpdtUser FROM tbWoHeader"));
     }

@@ -7,7 +7,7 @@ using System.Linq;
 using DAL_SQLServer;
 using Xunit;
 
-// The text, stored-procedure and administration jobs of ClsSQLServer (Classes) and
+// The text, stored-procedure and administration operations of ClsSQLServer (Classes) and
 // SqlServerDataManager (DAL_SQLServer), each run through both layers, and SqlServerDataManagerNEW<T>,
 // all over TDS against the SQL Server stand-in, each test on a fresh database.
 [Collection("SqlServerStandIn")]

@@ -1,5 +1,5 @@
 /*
- * The rules the jobs rest on: re-indexing only what changed (or everything when forced), the
+ * The rules the features rest on: re-indexing only what changed (or everything when forced), the
  * chunk overlap, the similarity threshold and its WARNING, the empty question, cancelling a run.
  */
 using System.Data;

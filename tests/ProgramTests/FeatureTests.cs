@@ -1,5 +1,5 @@
 /*
- * One test per job P1-P10 of the program, through its windows as Program makes them.
+ * One test per feature of the program, through its windows as Program makes them.
  */
 using System.Data;
 using ChatGPTInterface;
@@ -7,12 +7,12 @@ using Lanrara.ai.SemanticSearch;
 
 namespace ProgramTests
 {
-    public class JobTests : ProgramTestBase
+    public class FeatureTests : ProgramTestBase
     {
-        public JobTests(ProgramFixture fixture) : base(fixture) { }
+        public FeatureTests(ProgramFixture fixture) : base(fixture) { }
 
         [Fact]
-        public void P1_Start_OpensTheMainWindow_CreatesTheStore_RestoresTheQuestion()
+        public void Start_OpensTheMainWindow_CreatesTheStore_RestoresTheQuestion()
         {
             Form1Settings.Default.askChatGPTTextBox = "Which lens does the lamp use?";
 
@@ -27,7 +27,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P2_Ask_AnswersFromTheMostSimilarRecords_AndBriefIsShorter()
+        public void Ask_AnswersFromTheMostSimilarRecords_AndBriefIsShorter()
         {
             WriteFourDocuments(Docs);
             var main = StartProgram();
@@ -47,7 +47,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P3_Sources_PickShowsTheRecord_OpenFolderOpensExplorerAtTheFile()
+        public void Sources_PickShowsTheRecord_OpenFolderOpensExplorerAtTheFile()
         {
             WriteFourDocuments(Docs);
             var main = StartProgram();
@@ -65,7 +65,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P4_ManageData_OpensOneIndexerWindow()
+        public void ManageData_OpensOneIndexerWindow()
         {
             var main = StartProgram();
             var indexer = OpenIndexer(main);
@@ -78,7 +78,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P5_Index_FolderWithOrWithoutSubfolders_EachTypeGetsRecords_MissingPathShowsTheError()
+        public void Index_FolderWithOrWithoutSubfolders_EachTypeGetsRecords_MissingPathShowsTheError()
         {
             WriteFourDocuments(Docs);
             File.WriteAllText(Path.Combine(Docs, "notes.rtf"), "{\\rtf1 lighthouse}");
@@ -104,7 +104,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P6_IndexedFiles_GridCountsFilterAndExplorerOnThePath()
+        public void IndexedFiles_GridCountsFilterAndExplorerOnThePath()
         {
             WriteFourDocuments(Docs);
             var indexer = OpenIndexer(StartProgram());
@@ -136,7 +136,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P7_DeleteVectorsThenDeleteData()
+        public void DeleteVectorsThenDeleteData()
         {
             WriteFourDocuments(Docs);
             var indexer = OpenIndexer(StartProgram());
@@ -154,7 +154,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P8_RowMenu_OpenFolder_Update_Remove()
+        public void RowMenu_OpenFolder_Update_Remove()
         {
             WriteFourDocuments(Docs);
             var indexer = OpenIndexer(StartProgram());
@@ -190,7 +190,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P9_Tray_CloseHides_OpenRestores_ExitEnds()
+        public void Tray_CloseHides_OpenRestores_ExitEnds()
         {
             var main = StartProgram();
             var indexer = OpenIndexer(main);
@@ -213,7 +213,7 @@ namespace ProgramTests
         }
 
         [Fact]
-        public void P10_Exit_SavesTheQuestionAndThePath_ForTheNextStart()
+        public void Exit_SavesTheQuestionAndThePath_ForTheNextStart()
         {
             string question = "What is stored? " + Guid.NewGuid();
             var main = StartProgram();
