@@ -767,12 +767,12 @@ namespace Lanrara.ai.SemanticSearch
                                                 // were stored.
                                                 string updateIndexingStatus = "UPDATE FileInformation SET IndexingStatus = 'OK' WHERE FileId = @fileId";
 
-                                                var fileInformation = await this._duckDBDataManager.ExecuteNonQueryAsync(updateIndexingStatus,
+                                                var updateFileIndexingStatusResult = await this._duckDBDataManager.ExecuteNonQueryAsync(updateIndexingStatus,
                                                     new KeyValuePair<string, object>("FileId", fileId));
 
-                                                if (fileInformation.Exception != null)
+                                                if (updateFileIndexingStatusResult.Exception != null)
                                                 {
-                                                    Serilog.Log.Error(fileInformation.Exception, "-");
+                                                    Serilog.Log.Error(updateFileIndexingStatusResult.Exception, "-");
                                                 }
                                             }
                                         }
@@ -1209,12 +1209,12 @@ namespace Lanrara.ai.SemanticSearch
 
 
             // Combine path and name for display
-            string secondColumnValue = $"{row["FilePath"]} - {row["FileName"]}";
+            string displayText = $"{row["FilePath"]} - {row["FileName"]}";
 
 
             // Draw the item using e.Graphics and other necessary parameters
             e.DrawBackground();
-            e.Graphics.DrawString(secondColumnValue, e.Font, Brushes.Black, e.Bounds);
+            e.Graphics.DrawString(displayText, e.Font, Brushes.Black, e.Bounds);
             e.DrawFocusRectangle();
         }
 
